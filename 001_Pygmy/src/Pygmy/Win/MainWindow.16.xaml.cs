@@ -1,0 +1,97 @@
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using DtsxParser;
+using DtsxParser.Models;
+using Microsoft.UI;
+using Microsoft.UI.Input;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
+using Microsoft.UI.Xaml.Media;
+using Microsoft.Web.WebView2.Core;
+using Pygmy.Win.Cleanup;
+using Pygmy.Win.Help;
+using Pygmy.Win.Live;
+using Pygmy.Win.Matcher;
+using Pygmy.Win.MetadataComparer;
+using Pygmy.Win.Packages;
+using Pygmy.Win.Profiling;
+using Pygmy.Win.Renco;
+using Pygmy.Win.Resume;
+using Pygmy.Win.Runtime;
+using Pygmy.Win.Sql;
+using Pygmy.Win.Telemetry;
+using Windows.Storage.Pickers;
+using WinRT.Interop;
+using WinVersion = Pygmy.Win.Version.Version;
+
+namespace Pygmy.Win
+{
+public sealed partial class MainWindow : Window
+{
+    private async Task<PackagePasswordDialogResult?> ShowPackagePasswordDialogAsync(byte[] content, string filePath)
+    {
+        var passwordBox = new PasswordBox
+        {
+            Header = "Password",
+            MinWidth = 360
+        };
+        // Stays collapsed, taking no layout space, until an empty or whitespace-only password is
+        // submitted.
+        var validationMessage = new TextBlock
+        {
+            Foreground = new SolidColorBrush(Colors.Firebrick),
+            TextWrapping = TextWrapping.Wrap,
+            Visibility = Visibility.Collapsed
+        };
+        var dialog = new ContentDialog
+        {
+            XamlRoot = RootGrid.XamlRoot,
+            Title = "Package password",
+            PrimaryButtonText = "Open",
+            CloseButtonText = "Cancel",
+            DefaultButton = ContentDialogButton.Primary
+        };
+        var panel = new StackPanel
+        {
+            Spacing = 12
+        };
+        panel.Children.Add(new TextBlock
+        {
+            Text = "Enter the password to open " + Path.GetFileName(filePath) + ".",
+            TextWrapping = TextWrapping.Wrap
+        });
+        panel.Children.Add(passwordBox);
+        panel.Children.Add(validationMessage);
+        dialog.Content = panel;
+        PackagePasswordDialogResult? result = null;
+        // Focus the password box as the dialog opens, so typing starts there without a click.
+        dialog.Opened += delegate {
+            passwordBox.Focus(FocusState.Programmatic);
+        };
+        dialog.PrimaryButtonClick += delegate {
+            if (string.IsNullOrWhiteSpace(passwordBox.Password))
+            {
+                validationMessage.Text = "Enter a password before you continue.";
+                validationMessage.Visibility = Visibility.Visible;
+            }
+        };
+        var dialogResult = await dialog.ShowAsync();
+        // Cancel or dismissing the dialog always yields null.
+        return dialogResult == ContentDialogResult.Primary ? result : null;
+    }
+
+    /// <summary>
+    /// Sequential layout keeps X then Y in declared order as two 32-bit ints for marshaling.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    private struct NativePoint
+    {
+        public int X;
+
+        public int Y;
+    }
+}
+}
