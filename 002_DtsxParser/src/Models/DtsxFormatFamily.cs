@@ -1,0 +1,7 @@
+namespace DtsxParser.Models;
+
+public enum DtsxFormatFamily
+{
+    Unknown,
+    Package2
+}
