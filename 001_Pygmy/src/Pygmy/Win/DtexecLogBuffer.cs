@@ -14,6 +14,17 @@ internal sealed class DtexecLogBuffer
 
     public IReadOnlyList<DtexecLogEntry> Entries => _entries;
 
+    public IReadOnlyList<DtexecOutputLine> Lines => _entries.Select(entry => entry.Line).ToList();
+
+    /// <summary>The display text of the entries of one type, or of all entries for null, a line each.</summary>
+    public string BuildFilteredText(DtexecLogType? type)
+    {
+        var builder = new System.Text.StringBuilder();
+        foreach (var entry in _entries.Where(entry => type is null || entry.Type == type))
+            builder.AppendLine(entry.Line.DisplayText);
+        return builder.ToString();
+    }
+
     public static bool IsStartupFailure(DtexecOutputLine line)
     {
         return line.Severity == DtexecOutputSeverity.Error

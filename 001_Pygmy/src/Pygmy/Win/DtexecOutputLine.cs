@@ -6,7 +6,8 @@ internal sealed record DtexecOutputLine(
     DateTimeOffset Timestamp,
     string Text,
     DtexecOutputSeverity Severity,
-    bool IsPartial = false)
+    bool IsPartial = false,
+    bool IsDtexecFeedback = true)
 {
     public bool ShowTimestamp { get; init; }
 

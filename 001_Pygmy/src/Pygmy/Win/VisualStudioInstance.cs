@@ -1,0 +1,35 @@
+namespace Pygmy.Win;
+
+/// <summary>A Visual Studio install with the SSIS projects extension, as vswhere reports it.</summary>
+internal sealed record VisualStudioInstance(
+    string InstanceId,
+    string DisplayName,
+    string InstallationPath,
+    string Version)
+{
+    public string Id => InstanceId;
+
+    public int MajorVersion => int.TryParse(Version.Split('.')[0], out var major) ? major : 0;
+
+    public bool IsCompatibleWith(string? targetServerVersion) =>
+        VisualStudioSsisIntegrationService.SupportsTargetServerVersion(this, targetServerVersion);
+
+    public override string ToString() => DisplayName;
+}
+
+/// <summary>A TargetServerVersion value of an SSIS project, such as "SQLServer2019".</summary>
+internal sealed record TargetSqlServerVersionOption(string Value, string DisplayName)
+{
+    public static IReadOnlyList<TargetSqlServerVersionOption> All { get; } =
+    [
+        new("SQLServer2012", "SQL Server 2012"),
+        new("SQLServer2014", "SQL Server 2014"),
+        new("SQLServer2016", "SQL Server 2016"),
+        new("SQLServer2017", "SQL Server 2017"),
+        new("SQLServer2019", "SQL Server 2019"),
+        new("SQLServer2022", "SQL Server 2022"),
+        new("SQLServer2025", "SQL Server 2025")
+    ];
+
+    public override string ToString() => DisplayName;
+}
