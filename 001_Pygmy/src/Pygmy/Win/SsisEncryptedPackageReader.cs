@@ -13,7 +13,8 @@ internal enum EncryptedPackageReadStatus
     Decrypted,
     InvalidPassword,
     UnsupportedEncryption,
-    InvalidEnvelope
+    InvalidEnvelope,
+    RsaKeyRequired
 }
 
 internal sealed record EncryptedPackageReadResult(
@@ -53,6 +54,16 @@ internal static class SsisEncryptedPackageReader
             || !string.Equals(encryptedData.Name.LocalName, "EncryptedData", StringComparison.OrdinalIgnoreCase))
         {
             return new EncryptedPackageReadResult(EncryptedPackageReadStatus.NotEncrypted);
+        }
+
+        // A key wrapped with RSA (EncryptedKey in KeyInfo) means user-key protection, which needs
+        // the Windows user's key rather than a password.
+        if (encryptedData.Descendants().Any(element =>
+                string.Equals(element.Name.LocalName, "EncryptedKey", StringComparison.OrdinalIgnoreCase)))
+        {
+            return new EncryptedPackageReadResult(
+                EncryptedPackageReadStatus.RsaKeyRequired,
+                ErrorMessage: "This package is encrypted with a user key, which only the user who saved it can open.");
         }
 
         // The algorithm and key derivation are checked before the envelope and the password. An

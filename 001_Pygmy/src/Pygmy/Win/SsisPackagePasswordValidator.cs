@@ -13,6 +13,34 @@ internal enum PackagePasswordValidationResult
     NotVerifiable
 }
 
+internal enum PackagePasswordValidationStatus
+{
+    Verified,
+    Invalid,
+    Unverified
+}
+
+/// <summary>What the password dialogs read of a validation result.</summary>
+internal static class PackagePasswordValidationResultExtensions
+{
+    extension(PackagePasswordValidationResult result)
+    {
+        public PackagePasswordValidationStatus Status => result switch
+        {
+            PackagePasswordValidationResult.Valid => PackagePasswordValidationStatus.Verified,
+            PackagePasswordValidationResult.Invalid => PackagePasswordValidationStatus.Invalid,
+            _ => PackagePasswordValidationStatus.Unverified
+        };
+
+        public string? Message => result switch
+        {
+            PackagePasswordValidationResult.Invalid => "The password is incorrect.",
+            PackagePasswordValidationResult.NotVerifiable => "The package holds nothing this password can be checked against.",
+            _ => null
+        };
+    }
+}
+
 /// <summary>Validates a package or project-deployment (.ispac) password.</summary>
 internal static class SsisPackagePasswordValidator
 {

@@ -5,6 +5,12 @@ using System.Xml.Linq;
 
 namespace Pygmy.Win;
 
+internal enum SsisEncryptionAlgorithm
+{
+    Aes256,
+    TripleDes
+}
+
 internal static class SsisPasswordCryptography
 {
     private const string Aes256CbcAlgorithm = "http://www.w3.org/2001/04/xmlenc#aes256-cbc";
@@ -17,11 +23,11 @@ internal static class SsisPasswordCryptography
         string password,
         byte[] salt,
         byte[]? initializationVector,
-        PaddingMode padding,
+        PaddingMode padding = PaddingMode.PKCS7,
         HashAlgorithmName? keyHashAlgorithm = null,
         int keyIterations = LegacyPbkdf2Iterations)
     {
-        var cipher = algorithm == SsisEncryptionAlgorithm.Aes256 ? Aes.Create() : TripleDES.Create();
+        SymmetricAlgorithm cipher = algorithm == SsisEncryptionAlgorithm.Aes256 ? Aes.Create() : TripleDES.Create();
         cipher.Mode = CipherMode.CBC;
         cipher.Padding = padding;
         // A null IV means a fresh random IV is generated, which is the case when encrypting.
