@@ -17,7 +17,10 @@ internal sealed record DesktopProfileTask(
     string IconSvg,
     string ObjectKind = "Executable",
     string? PipelineXml = null,
-    IReadOnlyList<string>? DestinationComponentNames = null);
+    IReadOnlyList<string>? DestinationComponentNames = null)
+{
+    public string SourceGuid => DtsId;
+}
 
 internal sealed record ExecutionParameter(
     string Scope,

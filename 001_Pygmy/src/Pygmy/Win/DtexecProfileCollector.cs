@@ -214,4 +214,18 @@ internal sealed record ProfileRun(
 {
     public IReadOnlyDictionary<string, ProfileStatistics> Statistics { get; init; } =
         new Dictionary<string, ProfileStatistics>();
+
+    /// <summary>One timing per task, its spans summed; final once every span of it has ended.</summary>
+    public IReadOnlyList<ProfileTaskTiming> Tasks => Spans
+        .GroupBy(span => span.SourceGuid, StringComparer.OrdinalIgnoreCase)
+        .Select(group => new ProfileTaskTiming(
+            group.First().SourceName,
+            group.Key,
+            TimeSpan.FromTicks(group.Sum(span => span.Duration?.Ticks ?? 0)),
+            group.All(span => span.EndedAt is not null)))
+        .ToList();
 }
+
+internal sealed record ProfileTaskTiming(string Task, string SourceGuid, TimeSpan ElapsedTime, bool IsFinal);
+
+internal sealed record SelectedProfileRunExport(int RunNumber, ProfileRun Run);

@@ -43,6 +43,7 @@ using Windows.Storage.Pickers;
 using Windows.System;
 using Windows.UI;
 using WinRT.Interop;
+using static Pygmy.Win.ProfileResultsDocumentBuilder;
 
 namespace Pygmy.Win;
 
