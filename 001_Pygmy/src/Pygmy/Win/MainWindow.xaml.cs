@@ -803,21 +803,6 @@ await OpenFileAsync(openPathAfterConversion, "convertedProject");
 }
 }
 
-private static string GetAvailableDirectory(string basePath)
-{
-// Tries "Base", then "Base 2" up to "Base 999", rejecting names used by a folder or a file.
-for (int i = 1; i < 1000; i++)
-{
-var candidate = i == 1 ? basePath : $"{basePath} {i}";
-if (!Directory.Exists(candidate) && !File.Exists(candidate))
-{
-return candidate;
-}
-}
-
-throw new IOException($"Could not find a free folder name next to '{basePath}'.");
-}
-
 private void StopExecutionKeyboardAccelerator_Invoked(KeyboardAccelerator sender, KeyboardAcceleratorInvokedEventArgs args)
 {
 if (_activeExecutionCancellations.Count == 0)

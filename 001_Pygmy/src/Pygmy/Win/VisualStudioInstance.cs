@@ -31,5 +31,13 @@ internal sealed record TargetSqlServerVersionOption(string Value, string Display
         new("SQLServer2025", "SQL Server 2025")
     ];
 
+    /// <summary>The target version of what the SSIS product version saved: 11.x is SQL Server 2012 ... 17.x SQL Server 2025.</summary>
+    public static string? FromProductVersion(string? productVersion)
+    {
+        return int.TryParse(productVersion?.Split('.')[0], out var major) && major is >= 11 and <= 17
+            ? All[major - 11].Value
+            : null;
+    }
+
     public override string ToString() => DisplayName;
 }
