@@ -230,7 +230,7 @@ public sealed partial class MainWindow : Window
 
         // Starting from the existing client means Opened skips the automatic connect, and matching
         // options reuse it.
-        SsisCatalogConnectionClient? connectedClient = _catalogClient;
+        SsisCatalogClient? connectedClient = _catalogClient;
         CatalogProjectListItem[] allProjects = [];
         var connecting = false;
         var dialogClosed = false;
@@ -290,7 +290,7 @@ public sealed partial class MainWindow : Window
             }
 
             // An indeterminate (null) check box counts as checked.
-            var options = new SsisCatalogConnectionOptions(serverBox.Text.Trim(), authentication, userNameBox.Text.Trim(), passwordBox.Password, encryptCheckBox.IsChecked != false, trustCertificateCheckBox.IsChecked != false);
+            var options = new SsisCatalogConnectionOptions(serverBox.Text.Trim(), authentication, userNameBox.Text.Trim(), encryptCheckBox.IsChecked != false, trustCertificateCheckBox.IsChecked != false);
             // When the options equal the current client's, nothing reconnects. Open stays enabled
             // only if a project is already chosen.
             if (connectedClient is not null && connectedClient.Options.Equals(options))
@@ -313,10 +313,14 @@ public sealed partial class MainWindow : Window
             connectProgress.Visibility = Visibility.Visible;
             connectionMessage.Text = "Connecting to SSISDB...";
 
-            SsisCatalogConnectionClient? newClient = null;
+            SsisCatalogClient? newClient = null;
             try
             {
-                newClient = new SsisCatalogConnectionClient(options);
+                using (var password = ConvertStringToSecureString(passwordBox.Password))
+                {
+                    newClient = new SsisCatalogClient(options, password);
+                }
+
                 await newClient.InspectCatalogAsync(cancellation.Token);
                 // Stops here if cancellation arrived while the inspection was finishing.
                 cancellation.Token.ThrowIfCancellationRequested();
