@@ -28,6 +28,9 @@ namespace Pygmy.Win;
 
 public sealed partial class MainWindow : Window
 {
+    /// <summary>The "dtsx/webviewWarn" message DtsxViewer posts once it shows a payload.</summary>
+    private const string LoadCompletedMessage = "Package loaded.";
+
     private sealed partial record CatalogProjectSource(
         SsisCatalogClient Client,
         string FolderName,
