@@ -8,7 +8,6 @@ using System.Text.Encodings.Web;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Tasks;
-using DtsxParser.Setup;
 using Windows.Storage;
 using Windows.Storage.Pickers;
 using Windows.Storage.Streams;
@@ -128,7 +127,7 @@ namespace Pygmy.Win
         /// In a desktop WinUI app the picker must be tied to this window's handle before it is
         /// shown. A cancelled pick returns null and nothing opens.
         /// </summary>
-        private async Task PickAndOpenFileAsync()
+        private async Task OpenFileFromPickerAsync()
         {
             FileOpenPicker fileOpenPicker = new FileOpenPicker
             {

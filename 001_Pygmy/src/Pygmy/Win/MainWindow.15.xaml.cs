@@ -493,50 +493,6 @@ public sealed partial class MainWindow : Window
         await profileTask;
     }
 
-    private async Task ShowErrorDialogAsync(string title, Exception exception)
-    {
-        try
-        {
-            var dialog = new ContentDialog
-            {
-                XamlRoot = RootGrid.XamlRoot,
-                Title = title,
-                PrimaryButtonText = "Close",
-                DefaultButton = ContentDialogButton.Primary,
-                Content = new StackPanel
-                {
-                    Spacing = 12,
-                    Children =
-                    {
-                        new TextBlock
-                        {
-                            Text = exception.Message,
-                            TextWrapping = TextWrapping.Wrap
-                        },
-                        new ScrollViewer
-                        {
-                            MaxHeight = 360,
-                            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
-                            Content = new TextBlock
-                            {
-                                Text = exception.ToString(),
-                                FontFamily = new FontFamily("Consolas"),
-                                FontSize = 12,
-                                TextWrapping = TextWrapping.Wrap
-                            }
-                        }
-                    }
-                }
-            };
-
-            await dialog.ShowAsync();
-        }
-        catch
-        {
-            ShowStandaloneErrorWindow(title, exception);
-        }
-    }
-
     private async Task ShowMessageDialogAsync(string title, string message)
     {
         var dialog = new ContentDialog

@@ -11,21 +11,10 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.Web.WebView2.Core;
-using Pygmy.Win.Cleanup;
-using Pygmy.Win.Help;
-using Pygmy.Win.Live;
-using Pygmy.Win.Matcher;
-using Pygmy.Win.MetadataComparer;
 using Pygmy.Win.Packages;
 using Pygmy.Win.Profiling;
-using Pygmy.Win.Renco;
-using Pygmy.Win.Resume;
-using Pygmy.Win.Runtime;
-using Pygmy.Win.Sql;
-using Pygmy.Win.Telemetry;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
-using WinVersion = Pygmy.Win.Version.Version;
 
 namespace Pygmy.Win
 {

@@ -89,7 +89,7 @@ public sealed partial class MainWindow : Window
         private void WrapRadio_Click(object sender, RoutedEventArgs e) { outputBlock.TextWrapping = TextWrapping.Wrap; scrollViewer.HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled; scrollViewer.HorizontalScrollMode = ScrollMode.Disabled; ScheduleMarkerUpdate(); }
         private void NoWrapRadio_Click(object sender, RoutedEventArgs e) { outputBlock.TextWrapping = TextWrapping.NoWrap; scrollViewer.HorizontalScrollBarVisibility = ScrollBarVisibility.Auto; scrollViewer.HorizontalScrollMode = ScrollMode.Enabled; ScheduleMarkerUpdate(); }
 
-        private void CompleteExportFeedback(DispatcherQueueTimer timer, object? args)
+        private void CompleteExportFeedback(Microsoft.UI.Dispatching.DispatcherQueueTimer timer, object? args)
         {
             exportFeedbackTimer?.Stop();
             ResetExportButtons();
@@ -459,7 +459,7 @@ public sealed partial class MainWindow : Window
             RefreshVisibleOutput();
         }
 
-        private void ElapsedTimer_Tick(DispatcherQueueTimer sender, object? args)
+        private void ElapsedTimer_Tick(Microsoft.UI.Dispatching.DispatcherQueueTimer sender, object? args)
         {
             // The timer stops itself once the run ends.
             if (!running)

@@ -109,7 +109,7 @@ public sealed partial class MainWindow
             // Shifts the text down by one pixel.
             cell.RenderTransform = new Microsoft.UI.Xaml.Media.TranslateTransform { Y = 1 };
             Image icon = new() { Width = 16, Height = 16, VerticalAlignment = VerticalAlignment.Center };
-            LoadProfileTaskIconAsync(icon, task);
+            _ = LoadTaskIconAsync(task, icon);
             Grid.SetColumn(cell, 1);
             HyperlinkButton link = new()
             {

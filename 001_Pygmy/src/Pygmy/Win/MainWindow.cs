@@ -20,7 +20,6 @@ using Windows.UI.Core;
 using DtsxParser;
 using Microsoft.Data.SqlClient;
 using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.Win32;
 using Microsoft.Win32;
 using WinRT.Interop;
 
@@ -104,21 +103,11 @@ public sealed partial class MainWindow : Window
         [property: JsonPropertyName("path")] string Path,
         [property: JsonPropertyName("contentBase64")] string ContentBase64);
 
-    private sealed record PackagePasswordDialogResult(string Password, byte[] Content);
+    private sealed record PackagePasswordDialogResult(string Password, byte[] Content, EncryptedPackageReadResult? UpdatedContent);
 
     private sealed record StandaloneProjectCreationDialogResult(
         VisualStudioInstance VisualStudio,
         string ProjectName,
         string TargetServerVersion,
         string? Password);
-
-    private sealed partial class ReportingOptionsEditor
-    {
-        private readonly CheckBox _errors;
-        private readonly CheckBox _warnings;
-        private readonly CheckBox _customEvents;
-        private readonly CheckBox _progress;
-        private readonly CheckBox _information;
-        private readonly CheckBox _rowsSent;
-    }
 }

@@ -84,7 +84,7 @@ try
 if (_currentFilePath is not null || _currentCatalogSource is not null)
 return;
 
-await EnsureViewerReadyAsync();
+await EnsureViewerInitializedAsync();
 await EnsureViewerDocumentLoadedAsync();
 }
 finally
@@ -102,10 +102,10 @@ return;
 }
 
 await ViewerWebView.EnsureCoreWebView2Async(await CreateWebViewEnvironmentAsync());
-ConfigureWebViewHostMappings(ViewerWebView.CoreWebView2);
+ViewerWebView.CoreWebView2.SetVirtualHostNameToFolderMapping(ViewerHostName, ResolveViewerAssetPath(), CoreWebView2HostResourceAccessKind.Allow);
 ViewerWebView.CoreWebView2.NavigationStarting += ViewerWebView_NavigationStarting;
 ViewerWebView.CoreWebView2.DOMContentLoaded += ViewerWebView_DOMContentLoaded;
-ViewerWebView.CoreWebView2.WebMessageReceived += ViewerCoreWebView2_WebMessageReceived;
+ViewerWebView.CoreWebView2.WebMessageReceived += ViewerWebView_WebMessageReceived;
 }
 
 private static async Task<CoreWebView2Environment> CreateWebViewEnvironmentAsync()
@@ -138,7 +138,7 @@ SetStatus("WELRERIO Pygmy supports .dtsx, .dtproj, and .ispac files.");
 return;
 }
 
-await EnsureViewerReadyAsync();
+await EnsureViewerInitializedAsync();
 
 var normalizedPath = Path.GetFullPath(filePath);
 // A null payload means the user cancelled a password prompt or the encryption is unsupported; the
@@ -176,8 +176,8 @@ _openFileSemaphore.Release();
 
 private async Task NavigateViewerAsync()
 {
-await EnsureViewerReadyAsync();
-// This host name is served through the mappings set in ConfigureWebViewHostMappings.
+await EnsureViewerInitializedAsync();
+// This host name (ViewerHostName) is served through the folder mapping set in EnsureViewerInitializedAsync.
 const string url = "https://appassets.pygmy.local/index.html?host=pygmy";
 ViewerWebView.Source = new Uri(url);
 }
@@ -326,7 +326,7 @@ passwordBox.Password = string.Empty;
 continue;
 }
 
-SsisEncryptedPackageReadResult? updatedContentResult = null;
+EncryptedPackageReadResult? updatedContentResult = null;
 // Passwords are re-applied only when the first option, the default, is selected; the viewer
 // content is the decrypted result either way.
 if (!decrypActionsOnlyRadio.IsChecked.GetValueOrDefault())
@@ -671,18 +671,10 @@ viewer.Loaded += (_, _) => UpdateState();
 return scrollBar;
 }
 
-private static async Task LoadProfileTaskIconAsync(Image image, DesktopProfileTask task)
+private static Task LoadProfileTaskIconAsync(Image image, DesktopProfileTask task)
 {
-var icon = BuildProfileTaskIcon(task);
-if (icon is null)
-{
-return;
-}
-
-await using var stream = File.OpenRead(icon.ImagePath!);
-var bitmapImage = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage();
-await bitmapImage.SetSourceAsync(stream.AsRandomAccessStream());
-image.Source = bitmapImage;
+// LoadTaskIconAsync is the fuller loader: "img:" keys inside the viewer assets and inline SVG.
+return LoadTaskIconAsync(task, image);
 }
 
 private void RefreshConvertToProjectButton()

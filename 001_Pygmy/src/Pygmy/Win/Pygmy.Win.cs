@@ -696,24 +696,6 @@ public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window
         return Math.Clamp(availableWidth - 48, 560, 904);
     }
 
-    private async Task ShowMessageDialogAsync(string title, string message)
-    {
-        ContentDialog dialog = new()
-        {
-            Title = title,
-            Content = new TextBlock
-            {
-                Text = message,
-                TextWrapping = TextWrapping.Wrap
-            },
-            CloseButtonText = "OK",
-            DefaultButton = ContentDialogButton.Close,
-            XamlRoot = UseInlinePackageStateDialogs ? null : RootGrid.XamlRoot
-        };
-
-        await dialog.ShowAsync();
-    }
-
     private async Task ShowErrorDialogAsync(string title, Exception exception)
     {
         // Uses a ContentDialog only when not in inline mode and the root already has a XamlRoot.
@@ -752,8 +734,16 @@ public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window
                 XamlRoot = RootGrid.XamlRoot
             };
 
-            await dialog.ShowAsync();
-            return;
+            try
+            {
+                await dialog.ShowAsync();
+                return;
+            }
+            catch
+            {
+                // A dialog that cannot be shown (another one is open, the root is gone) falls back
+                // to the separate window.
+            }
         }
 
         ShowStandaloneErrorWindow(title, exception);
@@ -942,8 +932,6 @@ window.__pygmyAppVersion = {{appVersion}};
 })();
 """;
     }
-
-    private sealed partial record CatalogProjectSource(SsisCatalogClient Client, string FolderName, string ProjectName);
 
     internal static string GetRunModeDescription(DtexecRunMode mode)
     {
