@@ -130,6 +130,11 @@ internal sealed class ExecutionProfileStore
         _settings.SetString(PreferredEngineSettingsKey, engine.ToString());
     }
 
+    /// <summary>The profile of a standalone package, which has no entry path.</summary>
+    public ExecutionProfile Load(string sourcePath) => Load(sourcePath, string.Empty);
+
+    public void Save(string sourcePath, ExecutionProfile profile) => Save(sourcePath, string.Empty, profile);
+
     public ExecutionProfile Load(string sourcePath, string packageEntryPath)
     {
         string? json = _settings.GetString(BuildSettingsKey(sourcePath, packageEntryPath));

@@ -447,7 +447,7 @@ public sealed partial class MainWindow : Window
 
     private async Task<CatalogProjectListItem?> ConnectCatalog()
     {
-        SsisCatalogClient? connectedClient = _catalog.Client;
+        SsisCatalogClient? connectedClient = _catalogClient;
         CatalogProjectListItem? chosen = null;
         IReadOnlyList<CatalogProjectListItem> allProjects = [];
         bool connecting = false;
@@ -726,7 +726,7 @@ public sealed partial class MainWindow : Window
         await dialog.ShowAsync();
         // Written back even when the dialog is cancelled, since a successful connect may already
         // have released the old client.
-        _catalog.Client = connectedClient;
+        _catalogClient = connectedClient;
         return chosen;
     }
 }

@@ -281,12 +281,12 @@ namespace Pygmy.Win
             if (defaults.RequiresPassword)
             {
                 PackagePasswordValidationResult packagePasswordValidationResult = SsisPackagePasswordValidator.Validate(packagePath, password);
-                // A result that is not Verified is accepted only if the user confirms it.
+                // A result that is not Valid is accepted only if the user confirms it.
                 // Declining cancels the whole dialog.
-                bool rejected = packagePasswordValidationResult != PackagePasswordValidationResult.Verified;
+                bool rejected = packagePasswordValidationResult != PackagePasswordValidationResult.Valid;
                 if (rejected)
                 {
-                    rejected = !await ConfirmUnverifiedPackagePasswordAsync(packagePasswordValidationResult, password);
+                    rejected = !await ConfirmUnverifiedPackagePasswordAsync(packagePath, packagePasswordValidationResult, password);
                 }
 
                 if (rejected)

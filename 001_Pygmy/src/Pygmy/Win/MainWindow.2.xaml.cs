@@ -941,20 +941,21 @@ public sealed partial class MainWindow : Window
             _visualStudioPreferenceStore.Save(selectedVisualStudio.InstanceId);
         }
 
-        return new StandaloneProjectCreationDialogResult(selectedVisualStudio, targetServerVersion);
+        return new StandaloneProjectCreationDialogResult(selectedVisualStudio, Path.GetFileNameWithoutExtension(packagePath), targetServerVersion, null);
     }
 
     private async Task<bool> ConfirmUnverifiedPackagePasswordAsync(
+        string packagePath,
         PackagePasswordValidationResult validationResult,
         string password)
     {
         var result = _packagePasswordSheetDialog.ShowPackagePasswordConfirmationDialog(
             Content.XamlRoot,
-            validationResult.PackagePath,
+            packagePath,
             validationResult.Message ?? "The password could not be verified before opening the package.",
             "Open",
             "Cancel",
-            () => ProbePackagePasswordAsync(validationResult.PackagePath, password));
+            () => ProbePackagePasswordAsync(packagePath, password));
         // The status is set before awaiting the result; only a Primary result lets the package
         // open.
         if (result is CancellableTwoButtonDialogResult.WithSecondary or CancellableTwoButtonDialogResult.Canceled)

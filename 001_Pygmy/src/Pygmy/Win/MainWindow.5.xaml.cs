@@ -36,7 +36,7 @@ public sealed partial class MainWindow : Window
         // Reason: Unverified can be valid for passwords whose ASCII bytes cannot be losslessly
         // decoded via the current UTF-8 file preflight, so confirm with the user instead of
         // silently blocking execution.
-        var usage = validationResult.RequiresNonAsciiBinaryPayload
+        var usage = password.Any(character => character > 127)
             ? "This protection method may use non-ASCII password bytes."
             : "This password could not be verified before execution.";
         var result = await ShowMessageDialogAsync(

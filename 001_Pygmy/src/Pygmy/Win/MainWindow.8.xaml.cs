@@ -74,7 +74,7 @@ public sealed partial class MainWindow
                         target.PackageEntryPath!,
                         passwordBox.Password)
                     : SsisPackagePasswordValidator.Validate(target.SourcePath, passwordBox.Password);
-                bool passwordRejected = verification != PackagePasswordValidationResult.Verified;
+                bool passwordRejected = verification != PackagePasswordValidationResult.Valid;
                 // A password that fails verification still runs if the user confirms it. Declining
                 // returns without any validation message.
                 if (passwordRejected && !await owner.ConfirmUnverifiedExecutionPasswordAsync(verification, passwordBox.Password))

@@ -726,7 +726,7 @@ RefreshConvertToProjectButton();
 RefreshExecuteButton();
 CurrentFileTextBlock.Text = normalizedPath;
 await LoadDesktopPackagePayloadAsync(payload);
-catalogContentForConversion = Convert.FromBase64String(payload.Content);
+catalogContentForConversion = Convert.FromBase64String(payload.ContentBase64);
 }
 
 var suggestedFileName = Path.GetFileNameWithoutExtension(_currentCatalogSource.SuggestedFilePath);
@@ -866,7 +866,7 @@ VisualStudioInstance? visualStudio;
 // cancelled.
 if (projectReference is null)
 {
-var creationOptions = await ResolveStandaloneProjectCreationOptionsAsync(_currentFilePath, visualStudios);
+var creationOptions = await ShowStandaloneProjectCreationDialogAsync(visualStudios, _currentFilePath);
 
 if (creationOptions is null)
 {
