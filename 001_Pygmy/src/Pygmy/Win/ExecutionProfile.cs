@@ -11,6 +11,7 @@ internal enum DtexecRunMode
 internal enum PackageExecutionEngine
 {
     DtexecExe,
+    Dtexec,
     VisualStudioDebug
 }
 

@@ -43,7 +43,7 @@ public sealed partial class MainWindow : Window
         {
             // The log is built before the picker opens, so the file holds the output as it was
             // when Save was clicked.
-            string logText = BuildLogText();
+            string logText = VisibleText();
             try
             {
                 FileSavePicker picker = new();
@@ -58,7 +58,7 @@ public sealed partial class MainWindow : Window
                     return;
 
                 await FileIO.WriteTextAsync(file, logText);
-                ShowButtonFeedback(saveLogButton, "Saved");
+                ExportFeedback(saveLogButton, "Saved");
                 // A failure to open File Explorer gets its own message, because the file has
                 // already been written.
                 try
@@ -81,7 +81,7 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        private async Task RunAsync()
+        private async Task<int> RunAsync()
         {
             DtexecExecutionResult result;
             // The same id links the start and completion telemetry events for this run.
@@ -98,7 +98,7 @@ public sealed partial class MainWindow : Window
                 if (prepared is not null)
                     command = prepared.Command;
 
-                result = await owner._dtexecExecutionService.ExecuteAsync(command, Path.GetDirectoryName(request.Target.SourcePath), QueueOutputLine, cts.Token);
+                result = await owner._dtexecExecutionService.ExecuteAsync(command, Path.GetDirectoryName(request.Target.SourcePath), QueueLogLine, cts.Token);
             }
             catch (OperationCanceledException) when (cts.IsCancellationRequested)
             {
@@ -110,7 +110,7 @@ public sealed partial class MainWindow : Window
                 // whether a cancel was requested.
                 result = new DtexecExecutionResult(-1, cts.IsCancellationRequested);
                 errorType = exception.GetType().Name;
-                owner.DispatcherQueue.TryEnqueue(() => AppendOutputLine(new DtexecOutputLine(DateTimeOffset.Now, "Failed to start " + request.RunnerDisplayName + ": " + exception.Message, DtexecOutputSeverity.Error)));
+                owner.DispatcherQueue.TryEnqueue(() => AddLine(new DtexecOutputLine(DateTimeOffset.Now, "Failed to start " + request.RunnerDisplayName + ": " + exception.Message, DtexecOutputSeverity.Error)));
             }
 
             stopwatch.Stop();
@@ -128,7 +128,7 @@ public sealed partial class MainWindow : Window
                     executionStatusText.Text = string.Empty;
                     // The message is logged as Information only for exit code 0 without
                     // cancellation.
-                    AppendOutputLine(new DtexecOutputLine(DateTimeOffset.Now, result.Canceled ? "Execution canceled." : $"{request.RunnerDisplayName} exited with code {result.ExitCode}.", result.ExitCode == 0 && !result.Canceled ? DtexecOutputSeverity.Information : DtexecOutputSeverity.Error));
+                    AddLine(new DtexecOutputLine(DateTimeOffset.Now, result.Canceled ? "Execution canceled." : $"{request.RunnerDisplayName} exited with code {result.ExitCode}.", result.ExitCode == 0 && !result.Canceled ? DtexecOutputSeverity.Information : DtexecOutputSeverity.Error));
                     // The closing parenthesis is removed and re-added after the time. For example,
                     // "Run (pkg)" becomes "Run (pkg - 14:05:09)".
                     outputWindow.Title = $"{outputWindow.Title.TrimEnd(')')} - {DateTime.Now:HH:mm:ss})";
@@ -144,6 +144,7 @@ public sealed partial class MainWindow : Window
                     closedCompletion.TrySetResult(null);
                 }
             });
+            return result.ExitCode;
         }
 
         private async Task ShowErrorAsync(string title, Exception exception)

@@ -26,7 +26,7 @@ namespace Pygmy.Win;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class bx
+    private sealed partial class ExecutionOutputSession
     {
         private void UpdateMarkers()
         {
@@ -67,7 +67,7 @@ public sealed partial class MainWindow : Window
             // disappeared but old markers remain, so they get cleared.
             if (outputWindowClosed || markerRefreshPending || (visibleIssueIndices.Count == 0 && issueMarkerRail.Children.Count == 0)) return;
             markerRefreshPending = true;
-            _ = adj.DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () =>
+            _ = owner.DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () =>
             {
                 markerRefreshPending = false;
                 UpdateMarkers();
@@ -150,7 +150,7 @@ public sealed partial class MainWindow : Window
             var content = VisibleText();
             try
             {
-                Windows.Storage.Pickers.FileSavePicker picker = new() { SuggestedFileName = $"{command?.PackageName ?? "PygmyExecution"}-log-{DateTime.UtcNow:yyyyMMdd-HHmmss}" };
+                Windows.Storage.Pickers.FileSavePicker picker = new() { SuggestedFileName = $"{Path.GetFileNameWithoutExtension(request.Target.PackageDisplayName)}-log-{DateTime.UtcNow:yyyyMMdd-HHmmss}" };
                 picker.FileTypeChoices.Add("Log Files", [".log"]);
                 var window = outputWindow;
                 // A desktop WinUI picker needs an owner window handle. The log window is used so
@@ -371,7 +371,7 @@ public sealed partial class MainWindow : Window
             // it runs.
             if (outputWindowClosed || scrollToEndPending) return;
             scrollToEndPending = true;
-            _ = adj.DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () =>
+            _ = owner.DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () =>
             {
                 scrollToEndPending = false;
                 if (outputWindowClosed || selectedIssueIndex >= 0 || (findOverlay.Visibility == Visibility.Visible && !string.IsNullOrEmpty(findBox.Text))) return;
@@ -387,7 +387,7 @@ public sealed partial class MainWindow : Window
             foreach (var entry in logBuffer!.Entries)
             {
                 if (selectedLogType is { } selectedType && entry.Type != selectedType) continue;
-                if (IsVisibleNavigableIssue(entry)) visibleIssueIndices.Add(visibleLines.Count);
+                if (ShouldLogEntryAppearInMainLog(entry)) visibleIssueIndices.Add(visibleLines.Count);
                 visibleLines.Add(entry.Line);
             }
             // Filtering resets the issue selection because old indices no longer refer to the same
@@ -423,9 +423,9 @@ public sealed partial class MainWindow : Window
             if (selectedLogType is { } selectedType && selectedType != type) return;
             // The index is taken before the line is added, so visibleLines.Count equals the new
             // line's index. The same rule applies during the rebuild in RefreshVisibleOutput.
-            if (IsVisibleNavigableIssue(logBuffer.Entries[^1])) visibleIssueIndices.Add(visibleLines.Count);
+            if (ShouldLogEntryAppearInMainLog(logBuffer.Entries[^1])) visibleIssueIndices.Add(visibleLines.Count);
             visibleLines.Add(line);
-            if (IsVisibleNavigableIssue(logBuffer.Entries[^1])) UpdateErrorNavigation();
+            if (ShouldLogEntryAppearInMainLog(logBuffer.Entries[^1])) UpdateErrorNavigation();
             UpdateExportState();
             AppendOutputLine(outputBlock, line);
             ScheduleMarkerUpdate();
@@ -473,7 +473,7 @@ public sealed partial class MainWindow : Window
         /// <summary>
         /// Lines are marshalled to the UI thread. Every later step runs there.
         /// </summary>
-        private void QueueLogLine(DtexecOutputLine line) => adj.DispatcherQueue.TryEnqueue(() => AddLine(line));
+        private void QueueLogLine(DtexecOutputLine line) => owner.DispatcherQueue.TryEnqueue(() => AddLine(line));
 
         private void CaptionButton_Click(object sender, RoutedEventArgs e)
         {

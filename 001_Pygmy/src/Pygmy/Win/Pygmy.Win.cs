@@ -656,7 +656,14 @@ public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window
             }
         }
 
-        AddSlowBackupWarningHint(paragraph, presentation, foreground);
+        new LogEntryParagraphContent
+        {
+            presentation = presentation,
+            line = line,
+            initialSearch = initialSearch!,
+            paragraph = paragraph,
+            text = text
+        }.AppendDetailsLink();
 
         outputBlock.Blocks.Add(paragraph);
         // Stored so the next call knows whether to replace this paragraph.
