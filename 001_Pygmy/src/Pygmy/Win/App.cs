@@ -23,6 +23,39 @@ internal sealed class DtexecExecutionRequest
     public IReadOnlyList<ExecutionParameterOverride> ParameterOverrides { get; init; } = Array.Empty<ExecutionParameterOverride>();
     public IReadOnlyList<ExecutionConnectionManagerPropertyOverride> ConnectionManagerPropertyOverrides { get; init; } = Array.Empty<ExecutionConnectionManagerPropertyOverride>();
     public string RunnerDisplayName => Engine == PackageExecutionEngine.VisualStudioDebug ? "Visual Studio Debug" : "DTEXEC";
+
+    // What a finished run reports (ShowDtexecProfileDialogAsync) and the profile window's extras.
+    public string? ConnectionName { get; init; }
+    public TimeSpan ProfileRunRest { get; init; }
+    public System.Text.Json.Nodes.JsonObject? ExecutionProfile { get; init; }
+    public double DurationSeconds { get; init; }
+    public int ExitCode { get; init; }
+    public IReadOnlyList<DtexecOutputLine> OutputLines { get; init; } = Array.Empty<DtexecOutputLine>();
+    /// <summary>A query whose single value counts the rows the profiled data flow reads; run before the runs.</summary>
+    public string? PreExecutionCountSql { get; init; }
+    public string? PreExecutionCountDescription { get; init; }
+
+    public DtexecExecutionRequest()
+    {
+    }
+
+    /// <summary>A request for the target with the settings of its saved profile.</summary>
+    [System.Diagnostics.CodeAnalysis.SetsRequiredMembers]
+    public DtexecExecutionRequest(DtexecExecutionTarget target, DesktopPackageContext context, ExecutionProfile profile)
+    {
+        Target = target;
+        DtexecPath = profile.DtexecPath ?? DtexecCommandBuilder.DefaultExecutable;
+        UseCustomDtexec = profile.DtexecPath is not null;
+        ValidateOnly = profile.ValidateOnly;
+        RunMode = profile.RunMode;
+        ProfileRuns = profile.ProfileRuns;
+        Engine = profile.Engine;
+        TargetServerVersion = profile.TargetServerVersion;
+        ReportingOptions = profile.ReportingOptions;
+        ParameterOverrides = profile.ParameterOverrides;
+        ConnectionManagerPropertyOverrides = profile.ConnectionManagerPropertyOverrides;
+        ConnectionName = context.ConnectionManagers.FirstOrDefault()?.Name;
+    }
 }
 
 internal sealed class DesktopPackageContextPayload

@@ -203,14 +203,14 @@ namespace Pygmy.Win
                     }
 
                     table.Children.Add(CreateProfileTableRow(
-                        [name, duration + (spans.Count > 1 ? $" (x{spans.Count})" : string.Empty), .. metrics.Select(FormatProfileMetric)],
+                        [name, duration + (spans.Count > 1 ? $" (x{spans.Count})" : string.Empty), .. metrics.Select(FormatInteger)],
                         false, group.Key, null, bufferTooltip));
 
-                    csvRows.Add([name, duration, .. metrics.Select(FormatProfileMetricCsv), spans.Count.ToString(CultureInfo.InvariantCulture)]);
+                    csvRows.Add([name, duration, .. metrics.Select(FormatRate), spans.Count.ToString(CultureInfo.InvariantCulture)]);
                 }
 
                 runCsvRows[run.Number] = csvRows;
-                UpdateRunExports();
+                PersistCsv();
                 // A single child is the header alone. This check runs after the export update, so
                 // the CSV for an empty run holds only its header row.
                 if (table.Children.Count == 1)

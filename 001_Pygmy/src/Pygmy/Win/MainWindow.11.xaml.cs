@@ -8,14 +8,14 @@ namespace Pygmy.Win;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class ce
+    private sealed partial class ProfileRunPresenter
     {
         internal void RefreshPerformanceRows(IReadOnlyList<ProfileRun> completedRuns)
         {
             if (performanceRows is null) return;
             performanceRows.Children.Clear();
             var runHeaders = Enumerable.Range(1, request.ProfileRuns).Select(number => $"Run {number}");
-            performanceRows.Children.Add(agb(["Task / container", .. runHeaders, "Median"], true, null, null, null));
+            performanceRows.Children.Add(CreateProfileTableRow(["Task / container", .. runHeaders, "Median"], true, null, null, null));
             List<string[]> csvRows = [["Task / container", .. runHeaders, "Median", "Occurrences"]];
             // Groups by source GUID, ignoring case. Slowest tasks come first by average finished
             // duration. A group with no finished spans averages to 0 through DefaultIfEmpty, so it
@@ -61,7 +61,7 @@ public sealed partial class MainWindow : Window
                         group.Key)),
                     null
                 ];
-                performanceRows.Children.Add(agb([group.First().Span.SourceName, .. cells, medianText], false, group.Key, comparisons, null));
+                performanceRows.Children.Add(CreateProfileTableRow([group.First().Span.SourceName, .. cells, medianText], false, group.Key, comparisons, null));
                 var occurrences = Enumerable.Range(1, request.ProfileRuns).Select(number => group.Count(item => item.Number == number)).ToArray();
                 var csvCells = Enumerable.Range(1, request.ProfileRuns).Select(number =>
                 {
@@ -78,7 +78,7 @@ public sealed partial class MainWindow : Window
                 csvRows.Add([group.First().Span.SourceName, .. csvCells, medianText, occurrenceText]);
             }
             performanceCsvRows = csvRows;
-            afv();
+            PersistCsv();
             // A count of 1 means only the header row was added.
             if (performanceRows.Children.Count == 1)
                 performanceRows.Children.Add(new TextBlock { Text = "No task events were captured in the completed runs." });
@@ -104,7 +104,7 @@ public sealed partial class MainWindow : Window
                 var row = new Grid { Height = 30, ColumnSpacing = 8 };
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star), MaxWidth = 230 });
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(5, GridUnitType.Star) });
-                row.Children.Add(aga(new TextBlock { Text = span.SourceName, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center }, span.SourceGuid));
+                row.Children.Add(CreateTaskLink(new TextBlock { Text = span.SourceName, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center }, span.SourceGuid));
                 var chart = new Canvas { Height = 28, HorizontalAlignment = HorizontalAlignment.Stretch };
                 var startFraction = Math.Clamp((span.StartedAt - start).TotalSeconds / totalSeconds, 0, 1);
                 var seconds = span.Duration?.TotalSeconds ?? 0;
@@ -149,7 +149,7 @@ public sealed partial class MainWindow : Window
         {
             // This may run off the UI thread, so the window state is checked inside the queued
             // callback.
-            afp.DispatcherQueue.TryEnqueue(() =>
+            owner.DispatcherQueue.TryEnqueue(() =>
             {
                 if (windowClosed || line.IsHidden) return;
                 AppendOutputLine(runViews[number - 1].Item3, line, -1, 0);
@@ -163,14 +163,14 @@ public sealed partial class MainWindow : Window
         internal void BeginRun(int number)
         {
             activeRunNumber = number;
-            afp.DispatcherQueue.TryEnqueue(() =>
+            owner.DispatcherQueue.TryEnqueue(() =>
             {
                 if (windowClosed) return;
                 // While the tab at index ProfileRuns, after the run tabs, is selected, the
                 // selection is kept.
                 if (runTabs is not null && runTabs.SelectedIndex != request.ProfileRuns)
                     runTabs.SelectedIndex = number - 1;
-                afu(number, "in progress");
+                SetRunStatus(number, "in progress");
                 status.Text = $"Run {number} of {request.ProfileRuns} is running...";
                 status.Visibility = Visibility.Visible;
             });
@@ -181,7 +181,7 @@ public sealed partial class MainWindow : Window
             if (windowClosed) return;
             // A value of 0 means no run has begun, so the cancel is shown on run 1.
             var number = Math.Clamp(activeRunNumber == 0 ? 1 : activeRunNumber, 1, runViews.Count);
-            afu(number, "canceled");
+            SetRunStatus(number, "canceled");
             status.Text = "Profile canceled.";
             status.Visibility = Visibility.Visible;
         }
@@ -189,13 +189,13 @@ public sealed partial class MainWindow : Window
         internal void CompleteProfile()
         {
             running = false;
-            afp._activeExecutionCancellations.Remove(cts);
+            owner._activeExecutionCancellations.Remove(cts);
             if (!windowClosed)
             {
                 progress.IsIndeterminate = false;
                 progress.Visibility = Visibility.Collapsed;
                 closeButton.Content = "Close";
-                afv();
+                PersistCsv();
                 return;
             }
             cts.Dispose();

@@ -28,6 +28,10 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class ProfileRunComparison
     {
+        /// <summary>The enclosing RefreshPerformanceRows call's runs, and the task's spans per run.</summary>
+        public (IReadOnlyList<ProfileRun> completedRuns, ProfileRunPresenter presenter) ahp;
+        public IGrouping<string, (int Number, ProfileSpan Span)> group = null!;
+
         internal ProfileDurationComparison CompareRun(int number)
         {
             // Each run is compared with the run numbered one lower. FirstOrDefault passes null

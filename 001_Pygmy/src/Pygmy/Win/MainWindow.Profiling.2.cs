@@ -10,12 +10,14 @@ namespace Pygmy.Win;
 
 public sealed partial class MainWindow
 {
+   private sealed partial class ProfileRunPresenter
+   {
    async Task ProfileExecutableAsync()
    {
       Guid executionId = Guid.NewGuid();
       Stopwatch executionStopwatch = Stopwatch.StartNew();
       // Telemetry is started without awaiting, so it never delays or fails the profile.
-      _ = _telemetry.TrackExecutionStartedAsync(executionId, request);
+      _ = owner._telemetry.TrackExecutionStartedAsync(executionId, request);
       int completedRunCount = 0;
       DtexecExecutionResult? telemetryResult = null;
       string? telemetryErrorType = null;
@@ -31,16 +33,16 @@ public sealed partial class MainWindow
          {
             command = preparedExecution?.Command ?? command;
             var profileRunner = new DtexecProfileRunner(
-               _dtexecExecutionService, profileTasks);
+               owner._dtexecExecutionService, profileTasks);
             IReadOnlyList<ProfileRun> completedRuns = await profileRunner.RunAsync(command, request.Target.SourcePath,
                Path.GetDirectoryName(request.Target.SourcePath)!, request.ProfileRuns,
-               (number, line) => DispatcherQueue.TryEnqueue(() =>
+               (number, line) => owner.DispatcherQueue.TryEnqueue(() =>
                {
                   // Run numbers are 1-based while runViews is 0-based.
                   if (windowClosed || line.IsHidden)
                      return;
-                  AppendOutputLine(runViews[number - 1].Output, line, -1, 0);
-                  ScrollViewer scroll = runViews[number - 1].Scroll;
+                  AppendOutputLine(runViews[number - 1].LogView, line, -1, 0);
+                  ScrollViewer scroll = runViews[number - 1].LogScrollViewer;
                   // Layout is updated first so ScrollableHeight includes the line just added
                   // before scrolling to the bottom.
                   scroll.UpdateLayout();
@@ -53,15 +55,15 @@ public sealed partial class MainWindow
                   completedRunCount++;
                   // Add the recorded run before waking Statistics so its comparison
                   // includes every snapshot the requested profile session produced.
-                  DispatcherQueue.TryEnqueue(() =>
+                  owner.DispatcherQueue.TryEnqueue(() =>
                   {
                      runs.Add(run);
                      if (windowClosed)
                         return;
-                     ShowProfileRouteSnapshot(run);
-                     ShowRun(run.Number);
+                     RenderProfileRun(run);
+                     RenderRunTimeline(run.Number);
                      if (performanceRows is not null)
-                        UpdateProfileCalculationPanel(runs);
+                        RefreshPerformanceRows(runs);
                      (StackPanel Panel, StackPanel Summary, RichTextBlock Output, TabView RunTabs,
                         ScrollViewer Scroll) runView = runViews[run.Number - 1];
                      SetRunStatus(run.Number, run.Result.Canceled ? "canceled"
@@ -73,7 +75,7 @@ public sealed partial class MainWindow
                },
                CancellationToken.None,
                cts.Token,
-               number => DispatcherQueue.TryEnqueue(() =>
+               number => owner.DispatcherQueue.TryEnqueue(() =>
                {
                   if (windowClosed)
                      return;
@@ -94,13 +96,13 @@ public sealed partial class MainWindow
             bool canceled = cts.IsCancellationRequested ||
                completedRuns.Any(run => run.Result.Canceled);
             telemetryResult = new DtexecExecutionResult(exitCode, canceled);
-            DispatcherQueue.TryEnqueue(() =>
+            owner.DispatcherQueue.TryEnqueue(() =>
             {
                if (windowClosed)
                   return;
                if (performanceRows is not null)
                {
-                  UpdateProfileCalculationPanel(completedRuns);
+                  RefreshPerformanceRows(completedRuns);
                   // Performance is selected only after a full, uncanceled set of runs.
                   if (completedRuns.Count == request.ProfileRuns &&
                       completedRuns.All(run => !run.Result.Canceled))
@@ -126,7 +128,7 @@ public sealed partial class MainWindow
       {
          // Cancellation is reported with exit code 3 and the canceled flag.
          telemetryResult = new DtexecExecutionResult(3, true);
-         DispatcherQueue.TryEnqueue(() =>
+         owner.DispatcherQueue.TryEnqueue(() =>
          {
             if (!windowClosed)
             {
@@ -144,7 +146,7 @@ public sealed partial class MainWindow
       {
          telemetryResult = new DtexecExecutionResult(-1, cts.IsCancellationRequested);
          telemetryErrorType = exception.GetType().Name;
-         DispatcherQueue.TryEnqueue(() =>
+         owner.DispatcherQueue.TryEnqueue(() =>
          {
             if (!windowClosed)
             {
@@ -162,20 +164,20 @@ public sealed partial class MainWindow
       {
          executionStopwatch.Stop();
          // If no earlier step set a result, telemetry falls back to exit code -1.
-         _ = _telemetry.TrackExecutionCompletedAsync(executionId, request,
+         _ = owner._telemetry.TrackExecutionCompletedAsync(executionId, request,
             telemetryResult ?? new DtexecExecutionResult(-1, cts.IsCancellationRequested),
             executionStopwatch.Elapsed, completedRunCount, telemetryErrorType);
-         DispatcherQueue.TryEnqueue(() =>
+         owner.DispatcherQueue.TryEnqueue(() =>
          {
             // These run on the dispatcher, so the flag and the set change on the UI thread.
             running = false;
-            _activeExecutionCancellations.Remove(cts);
+            owner._activeExecutionCancellations.Remove(cts);
             if (!windowClosed)
             {
                progress.IsIndeterminate = false;
                progress.Visibility = Visibility.Collapsed;
                closeButton.Content = "Close";
-               UpdateHumanMinimumSpanOptions();
+               PersistCsv();
             }
             else
             {
@@ -198,21 +200,21 @@ public sealed partial class MainWindow
          {
             // The viewer can locate the task only while it shows the profiled file, and paths are
             // compared case-insensitively.
-            if (!string.Equals(_currentFilePath, profiledSourcePath, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(owner._currentFilePath, profiledSourcePath, StringComparison.OrdinalIgnoreCase))
             {
-               await ShowMessageDialogAsync("Locate task", "Open the profiled project or package first.");
+               await owner.ShowMessageDialogAsync("Locate task", "Open the profiled project or package first.");
                return;
             }
 
             // Serializing gives quoted, escaped JavaScript string literals for the script call.
             string entry = JsonSerializer.Serialize(request.Target.PackageEntryPath);
             string guid = JsonSerializer.Serialize(task!.DtsId);
-            await ViewerWebView.CoreWebView2.ExecuteScriptAsync(
+            await owner.ViewerWebView.CoreWebView2.ExecuteScriptAsync(
                $"window.dtsxViewer.locateProfileTask({entry}, {guid})");
          }
          catch (Exception ex)
          {
-            await ShowMessageDialogAsync("Locate task", ex.Message);
+            await owner.ShowMessageDialogAsync("Locate task", ex.Message);
          }
       };
    }
@@ -238,7 +240,7 @@ public sealed partial class MainWindow
          };
          picker.FileTypeChoices.Add("CSV file", [".csv"]);
          // A WinUI 3 desktop picker needs the owning window handle before it can show.
-         InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(window));
+         InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(profileWindow));
          StorageFile? file = await picker.PickSaveFileAsync();
          // A null file means the user dismissed the picker.
          if (file is null)
@@ -258,4 +260,5 @@ public sealed partial class MainWindow
       }
    }
 
+   }
 }
