@@ -18,7 +18,7 @@ namespace Pygmy.Win;
 
 public sealed partial class MainWindow
 {
-    private sealed partial class RunPackageConfigurationDialog
+    private sealed partial class ExecuteSetupDialog
     {
         private async void ExecuteClicked(object sender, RoutedEventArgs e)
         {

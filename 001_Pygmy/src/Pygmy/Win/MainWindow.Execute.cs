@@ -116,7 +116,7 @@ public sealed partial class MainWindow
 
         internal async void AddConnectionOverride_Click(object sender, RoutedEventArgs e)
         {
-            var added = await aal.ShowAddConnectionOverrideFlyoutAsync(
+            var added = await owner.ShowAddConnectionOverrideFlyoutAsync(
                 addConnectionOverrideButton,
                 context.ConnectionManagers,
                 value => connectionOverrideEditors.Any(editor => IsSameConnectionManagerOverride(editor.Override, value)));
@@ -144,7 +144,7 @@ public sealed partial class MainWindow
         {
             if (executeOverlay is not null)
             {
-                aal.RootGrid.Children.Remove(executeOverlay);
+                owner.RootGrid.Children.Remove(executeOverlay);
                 executeOverlay = null;
             }
         }
@@ -197,7 +197,7 @@ public sealed partial class MainWindow
         {
             // The preferred engine is stored before the panels switch, so the choice survives
             // reopening the dialog.
-            aal._executionProfileStore.SavePreferredEngine(IsVisualStudioEngineSelected() ? PackageExecutionEngine.VisualStudioDebug : PackageExecutionEngine.DtexecExe);
+            owner._executionProfileStore.SavePreferredEngine(IsVisualStudioEngineSelected() ? PackageExecutionEngine.VisualStudioDebug : PackageExecutionEngine.DtexecExe);
             UpdateEngineMode();
         }
 
@@ -211,7 +211,7 @@ public sealed partial class MainWindow
         internal void StartExecuteSetupResize(FrameworkElement handle, PointerRoutedEventArgs args)
         {
             isResizingExecuteSetup = true;
-            executeSetupResizeStartY = args.GetCurrentPoint(aal.RootGrid).Position.Y;
+            executeSetupResizeStartY = args.GetCurrentPoint(owner.RootGrid).Position.Y;
             // Height is NaN while the surface sizes itself, so the drag starts from the rendered
             // ActualHeight instead.
             executeSetupResizeStartHeight = double.IsNaN(executeSetupSurface.Height) || executeSetupSurface.Height <= 0 ? executeSetupSurface.ActualHeight : executeSetupSurface.Height;
@@ -228,7 +228,7 @@ public sealed partial class MainWindow
                 return;
             }
 
-            var pointerPosition = args.GetCurrentPoint(aal.RootGrid).Position;
+            var pointerPosition = args.GetCurrentPoint(owner.RootGrid).Position;
             // The offset is measured from the press point, not from the last move. With a start
             // height of 400, dragging 150px down asks for 550, which the clamp cuts to the maximum
             // if that is lower.
@@ -306,12 +306,12 @@ public sealed partial class MainWindow
             // old entry, and the old secure string is disposed first.
             if (requiresPassword && !string.IsNullOrEmpty(passwordBox.Password))
             {
-                if (aal._executionPasswords.Remove(passwordCacheKey, out var previousPassword))
+                if (owner._executionPasswords.Remove(passwordCacheKey, out var previousPassword))
                 {
                     previousPassword.Dispose();
                 }
 
-                aal._executionPasswords[passwordCacheKey] = ConvertStringToSecureString(passwordBox.Password);
+                owner._executionPasswords[passwordCacheKey] = ConvertStringToSecureString(passwordBox.Password);
             }
 
             // ProfileRuns maps NaN to 1, clamps to 1..5 and truncates, so 3.7 becomes 3.
@@ -339,7 +339,7 @@ public sealed partial class MainWindow
             var picker = new FileOpenPicker { FileTypeFilter = { ".exe" } };
             // A desktop WinUI 3 picker has no owner window until it is given one through its
             // window handle.
-            InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(aal));
+            InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(owner));
             var file = await picker.PickSingleFileAsync();
             if (file is null)
             {
