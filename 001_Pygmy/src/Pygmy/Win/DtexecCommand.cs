@@ -4,8 +4,8 @@ internal sealed record DtexecCandidate(
     string Path,
     string DisplayName,
     string Source,
-    string Version,
-    string Architecture);
+    string? Version = null,
+    string? Architecture = null);
 
 internal sealed record DtexecExecutionTarget(
     DtexecExecutionTargetKind Kind,

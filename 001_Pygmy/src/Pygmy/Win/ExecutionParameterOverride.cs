@@ -16,6 +16,20 @@ internal sealed class ExecutionParameterOverride
 
 internal sealed class ExecutionConnectionManagerPropertyOverride
 {
+    public ExecutionConnectionManagerPropertyOverride()
+    {
+    }
+
+    /// <summary>A secure-string property's value is sensitive, as is one with a secret-looking name.</summary>
+    public ExecutionConnectionManagerPropertyOverride(string connectionManagerName, bool isProjectConnectionManager, string propertyName, string valueType, string value)
+    {
+        ConnectionManagerName = connectionManagerName;
+        IsProjectConnectionManager = isProjectConnectionManager;
+        PropertyName = propertyName;
+        Value = value;
+        IsSensitive = valueType == "System.Security.SecureString" || SensitiveValueClassifier.IsSensitiveName(propertyName);
+    }
+
     public bool IsProjectConnectionManager { get; set; }
 
     public string ConnectionManagerName { get; set; } = string.Empty;

@@ -122,7 +122,7 @@ public sealed partial class MainWindow : Window
 
         public async Task ShowAsync()
         {
-            dtexecCandidates = _dtexecLocator.FindCandidates().ToList();
+            dtexecCandidates = owner._dtexecLocator.FindCandidates().ToList();
             selectedDtexec = null;
             // A stored DtexecPath is used only while the file still exists. Otherwise selectedDtexec
             // stays null and the System Default radio starts checked.
@@ -139,7 +139,7 @@ public sealed partial class MainWindow : Window
                 }
             }
 
-            dialogWidth = ResolveExecutionDialogWidth();
+            dialogWidth = owner.ResolveExecutionDialogWidth();
 
             // System Default is preselected exactly when no usable stored path was found. The two
             // radios share GroupName, so checking one clears the other.
@@ -228,12 +228,12 @@ public sealed partial class MainWindow : Window
             // full path, so different spellings of the same file share one entry.
             if (requiresPassword)
             {
-                if (_executionPasswords.TryGetValue(passwordCacheKey, out var cachedPassword))
+                if (owner._executionPasswords.TryGetValue(passwordCacheKey, out var cachedPassword))
                 {
                     passwordBox.Password = ConvertSecureStringToString(cachedPassword);
                 }
                 else if (target.Kind == DtexecExecutionTargetKind.File &&
-                         _packagePasswords.TryGetValue(Path.GetFullPath(target.SourcePath), out var securePassword))
+                         owner._packagePasswords.TryGetValue(Path.GetFullPath(target.SourcePath), out var securePassword))
                 {
                     passwordBox.Password = ConvertSecureStringToString(securePassword);
                 }
@@ -251,7 +251,7 @@ public sealed partial class MainWindow : Window
             {
                 Header = new TextBlock { Text = "Target SQL Server version", FontWeight = FontWeights.SemiBold },
                 HorizontalAlignment = HorizontalAlignment.Stretch,
-                DisplayMemberPath = nameof(SqlTargetServerVersion.DisplayName),
+                DisplayMemberPath = nameof(TargetSqlServerVersionOption.DisplayName),
                 IsEnabled = false
             };
             debugAvailability = new TextBlock
@@ -275,7 +275,7 @@ public sealed partial class MainWindow : Window
             debugOptionsTask = null;
 
             // A preferred engine saved by an earlier run wins over the engine stored in this profile.
-            storedEngine = _executionProfileStore.LoadPreferredEngine();
+            storedEngine = owner._executionProfileStore.LoadPreferredEngine();
             defaultEngine = storedEngine ?? profile.Engine;
             engineSelector = new ComboBox
             {
@@ -310,7 +310,7 @@ public sealed partial class MainWindow : Window
             initialRunMode = profile.ValidateOnly ? DtexecRunMode.Validate : profile.RunMode;
             modeDescription = new TextBlock
             {
-                Text = GetModeDescription(initialRunMode),
+                Text = GetRunModeDescription(initialRunMode),
                 TextWrapping = TextWrapping.Wrap
             };
             // These indices must match the item order above. Any mode other than Validate or Profile
@@ -372,10 +372,10 @@ public sealed partial class MainWindow : Window
                 }
             };
 
-            reportingEditor = new ReportingOptionsEditor(profile.ReportingOptions);
+            reportingEditor = new ReportingOptionsEditor(profile.ReportingOptions ?? DtexecReportingOptions.Verbose);
 
             parameterEditors = context.Parameters
-                .Select(parameter => new ParameterOverrideEditor(parameter))
+                .Select(CreateParameterEditor)
                 .ToList();
 
             connectionOverridePanel = new StackPanel { Spacing = 8 };
@@ -390,52 +390,8 @@ public sealed partial class MainWindow : Window
                 Content = new FontIcon { Glyph = "\uE710", FontSize = 14 }
             };
             ToolTipService.SetToolTip(addConnectionOverrideButton, "Add Connection Manager Property Override");
-            addConnectionOverrideButton.Click += (_, _) =>
-            {
-                var editor = new ConnectionOverrideEditor(null);
-                connectionOverrideEditors.Add(editor);
-                RebuildConnectionOverridePanel();
-            };
-
-            // connectionOverrideEditors is the source of truth. Every add or remove rebuilds all rows
-            // from it, and each remove button captures its own editor.
-            void RebuildConnectionOverridePanel()
-            {
-                connectionOverridePanel.Children.Clear();
-                foreach (var editor in connectionOverrideEditors)
-                {
-                    var row = new Grid
-                    {
-                        ColumnSpacing = 8,
-                        Children =
-                        {
-                            editor.Panel
-                        }
-                    };
-                    Grid.SetColumn(editor.Panel, 0);
-
-                    var removeButton = new Button
-                    {
-                        Width = 32,
-                        Height = 32,
-                        Padding = new Thickness(0),
-                        VerticalAlignment = VerticalAlignment.Center,
-                        Content = new FontIcon { Glyph = "\uE711", FontSize = 14 }
-                    };
-                    ToolTipService.SetToolTip(removeButton, "Remove Override");
-                    removeButton.Click += (_, _) =>
-                    {
-                        connectionOverrideEditors.Remove(editor);
-                        RebuildConnectionOverridePanel();
-                    };
-
-                    row.Children.Add(removeButton);
-                    Grid.SetColumn(removeButton, 1);
-                    connectionOverridePanel.Children.Add(row);
-                }
-            }
-
-            RebuildConnectionOverridePanel();
+            addConnectionOverrideButton.Click += AddConnectionOverride_Click;
+            RefreshConnectionOverrideList();
 
             validationMessage = new TextBlock
             {
@@ -494,7 +450,7 @@ public sealed partial class MainWindow : Window
             modeSelector.SelectionChanged += (_, _) =>
             {
                 var selectedMode = GetSelectedRunMode(modeSelector);
-                modeDescription.Text = GetModeDescription(selectedMode);
+                modeDescription.Text = GetRunModeDescription(selectedMode);
                 executeButton.Content = selectedMode.ToString();
                 profileOptions.Visibility = selectedMode == DtexecRunMode.Profile ? Visibility.Visible : Visibility.Collapsed;
             };
@@ -502,140 +458,14 @@ public sealed partial class MainWindow : Window
             // visibility is set here directly.
             profileOptions.Visibility = initialRunMode == DtexecRunMode.Profile ? Visibility.Visible : Visibility.Collapsed;
 
-            executeButton.Click += async (_, _) =>
-            {
-                try
-                {
-                    validationMessage.Visibility = Visibility.Collapsed;
-
-                    // The checks run in order: executable, password, then reporting folder. Each
-                    // failure shows a message and returns, leaving the overlay open for another try.
-                    // The profile is edited in place, so a DtexecPath set here stays even if a later
-                    // check returns.
-                    if (customDtexecRadio.IsChecked != true)
-                    {
-                        // Null DtexecPath means DTEXEC.exe is resolved from PATH.
-                        profile.DtexecPath = null;
-                    }
-                    else if (dtexecSelector.SelectedItem is not DtexecCandidate selectedCandidate ||
-                             string.IsNullOrWhiteSpace(selectedCandidate.Path))
-                    {
-                        validationMessage.Text = "Select DTEXEC.exe or switch back to System Default.";
-                        validationMessage.Visibility = Visibility.Visible;
-                        return;
-                    }
-                    else if (!File.Exists(selectedCandidate.Path))
-                    {
-                        validationMessage.Text = "Select a valid DTEXEC.exe located in the current environment or use the Browse button for a custom file.";
-                        validationMessage.Visibility = Visibility.Visible;
-                        return;
-                    }
-                    else
-                    {
-                        profile.DtexecPath = selectedCandidate.Path;
-                    }
-
-                    if (requiresPassword)
-                    {
-                        // An empty password is rejected only for protection levels that require one.
-                        if (passwordBox.Password.Length == 0)
-                        {
-                            validationMessage.Text = "Enter the package password to load the encrypted package.";
-                            validationMessage.Visibility = Visibility.Visible;
-                            return;
-                        }
-
-                        // The password is written to both caches so the next dialog for this target or
-                        // file is prefilled.
-                        _executionPasswords[passwordCacheKey] = ConvertStringToSecureString(passwordBox.Password);
-                        if (target.Kind == DtexecExecutionTargetKind.File)
-                        {
-                            _packagePasswords[Path.GetFullPath(target.SourcePath)] = ConvertStringToSecureString(passwordBox.Password);
-                        }
-                    }
-
-                    // Checks only typed folder text. A ReportOutputFolder picked from the list skips
-                    // this test.
-                    if (reportingEditor.ToggleButton.IsChecked == true &&
-                        reportingEditor.FolderCombo.SelectedItem is not ReportOutputFolder &&
-                        !CanCreateSelectedReportFolder(reportingEditor))
-                    {
-                        validationMessage.Text = "Enter a valid folder for reporting output; default folder creation requires a signed-in Windows user profile.";
-                        validationMessage.Visibility = Visibility.Visible;
-                        return;
-                    }
-
-                    var selectedMode = GetSelectedRunMode(modeSelector);
-                    // These options have no control in this dialog, so each run resets them to fixed
-                    // values whatever the profile held before.
-                    profile.MaxConcurrentExecutables = 0;
-                    profile.DisableConfiguration = false;
-                    profile.DisableIncrementalReports = false;
-                    profile.SaveConfigurationOnLocationWrite = false;
-                    profile.ShowWorkingAndOptimizedQueries = false;
-                    profile.WriteScriptFile = false;
-                    profile.ExportApp = false;
-                    profile.MergeScriptWithOutput = false;
-                    profile.AutoTuneAppendAtEndMappings = false;
-                    profile.ConnectionSwitchMode = "None";
-                    profile.NoSynchronization = false;
-                    profile.PromptForPassword = false;
-                    profile.ObfuscationPassword = null;
-                    profile.ReportingOptions = reportingEditor.ToProfile();
-                    profile.Engine = GetSelectedEngine(engineSelector);
-                    profile.VisualStudioInstanceId = visualStudioSelector.SelectedItem is VisualStudioInstance selectedVisualStudio
-                        ? selectedVisualStudio.Id
-                        : null;
-                    // Only enabled editors produce overrides. With none enabled the list is empty, not
-                    // null.
-                    profile.Parameters = parameterEditors
-                        .Where(editor => editor.IsEnabled)
-                        .Select(editor => editor.ToOverride())
-                        .ToList();
-                    profile.ConnectionManagerPropertyOverrides = connectionOverrideEditors
-                        .Where(editor => editor.IsEnabled)
-                        .Select(editor => editor.ToOverride())
-                        .ToList();
-
-                    if (visualStudioSelector.SelectedItem is VisualStudioInstance chosenVisualStudio)
-                    {
-                        profile.VisualStudioInstanceId = chosenVisualStudio.Id;
-                    }
-
-                    // The run mode is applied after the other settings. Convert.ToInt32 rounds to the
-                    // nearest integer, so 3.6 becomes 4 before the 1–5 clamp.
-                    profile.ApplyRunMode(selectedMode, (uint)Math.Clamp(Convert.ToInt32(profileRuns.Value), 1, 5));
-
-                    // Saved globally, so the next dialog starts on this engine whatever profile it
-                    // opens.
-                    _executionProfileStore.SavePreferredEngine(profile.Engine);
-
-                    if (executeOverlay is not null &&
-                        FindDescendant<Grid>(this, "ExecuteOverlayGrid") is { } overlayGrid)
-                    {
-                        RootGrid.Children.Remove(executeOverlay);
-                    }
-
-                    // The dialog completes first. executeAsync is then queued on the dispatcher, so
-                    // this method's await can resume before the run starts. Its returned task is
-                    // discarded, so its failures are not observed here.
-                    executeDialogCompletion.TrySetResult(true);
-                    DispatcherQueue.TryEnqueue(() =>
-                        _ = executeAsync(new DtexecExecutionRequest(target, context, profile)));
-                }
-                catch (Exception ex)
-                {
-                    validationMessage.Text = $"Configuration could not be validated: {ex.Message}";
-                    validationMessage.Visibility = Visibility.Visible;
-                }
-            };
+            executeButton.Click += ExecuteClicked;
 
             cancelButton.Click += (_, _) =>
             {
                 // Cancel leaves the profile and both password caches unchanged.
                 if (executeOverlay is not null)
                 {
-                    RootGrid.Children.Remove(executeOverlay);
+                    owner.RootGrid.Children.Remove(executeOverlay);
                 }
                 executeDialogCompletion.TrySetResult(false);
             };
@@ -765,10 +595,10 @@ public sealed partial class MainWindow : Window
             Grid.SetRow(executeSetupBody, 1);
             Grid.SetRow(executeSetupFooterBar, 2);
 
-            // Before the first layout pass ActualHeight is 0, so 760 is used. At a RootGrid height of
+            // Before the first layout pass ActualHeight is 0, so 760 is used. At a owner.RootGrid height of
             // 900 the surface may grow to 820, with a minimum of 520.
-            availableSetupHeight = RootGrid.ActualHeight > 0 ? RootGrid.ActualHeight - 80 : 760;
-            // At least 200 even in a very short window. At a RootGrid height of 250 both maximum and
+            availableSetupHeight = owner.RootGrid.ActualHeight > 0 ? owner.RootGrid.ActualHeight - 80 : 760;
+            // At least 200 even in a very short window. At a owner.RootGrid height of 250 both maximum and
             // minimum become 200, since the minimum is capped by the maximum.
             executeSetupMaxHeight = Math.Max(200, availableSetupHeight);
             executeSetupMinHeight = Math.Min(520, executeSetupMaxHeight);
@@ -836,7 +666,7 @@ public sealed partial class MainWindow : Window
             void BeginSetupResize(object sender, PointerRoutedEventArgs e)
             {
                 isResizingExecuteSetup = true;
-                executeSetupResizeStartY = e.GetCurrentPoint(this.Content).Position.Y;
+                executeSetupResizeStartY = e.GetCurrentPoint(owner.Content).Position.Y;
                 executeSetupResizeStartHeight = executeSetupSurface.ActualHeight > 0
                     ? executeSetupSurface.ActualHeight
                     : executeSetupMinHeight;
@@ -849,7 +679,7 @@ public sealed partial class MainWindow : Window
                 if (!isResizingExecuteSetup)
                     return;
 
-                var currentY = e.GetCurrentPoint(this.Content).Position.Y;
+                var currentY = e.GetCurrentPoint(owner.Content).Position.Y;
                 var delta = currentY - executeSetupResizeStartY;
                 var newHeight = executeSetupResizeStartHeight + delta;
                 // New height is the starting height plus the drag distance, clamped to the limits.
@@ -904,7 +734,7 @@ public sealed partial class MainWindow : Window
                 e.Handled = true;
                 if (executeOverlay is not null)
                 {
-                    RootGrid.Children.Remove(executeOverlay);
+                    owner.RootGrid.Children.Remove(executeOverlay);
                 }
 
                 executeDialogCompletion.TrySetResult(false);
@@ -922,10 +752,10 @@ public sealed partial class MainWindow : Window
                 };
             }
 
-            // The overlay spans the first three rows of RootGrid and sits above earlier children
+            // The overlay spans the first three rows of owner.RootGrid and sits above earlier children
             // because it is added last.
             Grid.SetRowSpan(executeOverlay, 3);
-            RootGrid.Children.Add(executeOverlay);
+            owner.RootGrid.Children.Add(executeOverlay);
 
             // Completes with true only on a confirmed Execute. The result is not returned to the
             // caller.

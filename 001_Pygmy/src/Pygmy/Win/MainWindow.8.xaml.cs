@@ -58,7 +58,7 @@ public sealed partial class MainWindow
             // null candidate can only come from the direct-run path.
             DtexecCandidate? candidate = IsVisualStudioRunMode()
                 ? GetSelectedDtexecCandidate(dtexecSelector) ?? new DtexecCandidate(DefaultDtexecExecutable, "Default DTEXEC.exe", "Default", null, null)
-                : ResolveSelectedDtexecCandidate();
+                : GetSelectedDtexec();
             if (candidate is null)
             {
                 validationMessage.Text = "Select a valid DTEXEC executable.";
@@ -86,7 +86,7 @@ public sealed partial class MainWindow
             DtexecExecutionRequest? request = null;
             try
             {
-                request = CreateExecutionRequest(candidate);
+                request = BuildExecutionRequest(candidate);
                 if (request.Engine == PackageExecutionEngine.VisualStudioDebug && request.VisualStudio is not null)
                 {
                     // Only Visual Studio debug runs update the remembered instance.
@@ -98,7 +98,7 @@ public sealed partial class MainWindow
                     // ??= reuses one close delegate across repeated clicks. The owner holds it
                     // only while the profile run is in progress, and it is cleared after the run
                     // or on failure.
-                    owner._closeProfileSetupAfterLocate = _closeAfterLocate ??= () => CloseDialog(true);
+                    owner._closeProfileSetupAfterLocate = _closeAfterLocate ??= () => CloseExecuteDialog(true);
                 }
 
                 await executeAsync(request);
@@ -109,7 +109,7 @@ public sealed partial class MainWindow
             }
             catch (Exception exception)
             {
-                // The request is null if CreateExecutionRequest threw, and in that case the close
+                // The request is null if BuildExecutionRequest threw, and in that case the close
                 // callback was never set.
                 if (request?.RunMode == DtexecRunMode.Profile)
                 {
