@@ -46,13 +46,13 @@ public sealed partial class MainWindow
         Window window = new() { Title = "Execution Results" };
         window.AppWindow.Resize(new Windows.Graphics.SizeInt32(940, 660));
         Grid body = new();
-        Border header = new() { Background = (Brush)Resources["RibbonBackgroundBrush"], Padding = new Thickness(18, 12, 12, 12), BorderThickness = new Thickness(0, 0, 0, 1), BorderBrush = (Brush)Resources["SurfaceStrokeBrush"], Child = new Grid { ColumnDefinitions = { new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }, new ColumnDefinition { Width = GridLength.Auto } }, ColumnSpacing = 12, Children = { new StackPanel { Children = { T("Execution results", 16, FontWeights.SemiBold), T($"Connection {request.ConnectionName} — {request.RunnerDisplayName} — {request.ProfileRuns} measured executions, {request.ProfileRunRest.TotalSeconds:N1} s rest.") } }, Icon("🗃") } } };
+        Border header = new() { Background = (Brush)Application.Current.Resources["RibbonBackgroundBrush"], Padding = new Thickness(18, 12, 12, 12), BorderThickness = new Thickness(0, 0, 0, 1), BorderBrush = (Brush)Application.Current.Resources["SurfaceStrokeBrush"], Child = new Grid { ColumnDefinitions = { new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }, new ColumnDefinition { Width = GridLength.Auto } }, ColumnSpacing = 12, Children = { new StackPanel { Children = { T("Execution results", 16, FontWeights.SemiBold), T($"Connection {request.ConnectionName} — {request.RunnerDisplayName} — {request.ProfileRuns} measured executions, {request.ProfileRunRest.TotalSeconds:N1} s rest.") } }, Icon("🗃") } } };
         FontIcon statusIcon = Icon("☕");
         TextBlock title = T($"Execution: '{Path.GetFileName(request.Target.SourcePath)}'", 14, FontWeights.SemiBold);
         TextBlock status = T($"{request.RunnerDisplayName} {(request.ProfileRuns > 1 ? $"profiler - 0 / {request.ProfileRuns}" : request.ValidateOnly ? "validation running..." : "execution running...")}");
         ProgressBar progress = new() { IsIndeterminate = true, Margin = new Thickness(0, 8, 0, 0), Visibility = Visibility.Collapsed };
         Button closeButton = ActionButton("✖", "Close");
-        Border details = new() { Padding = new Thickness(18, 9, 12, 9), BorderThickness = new Thickness(0, 0, 0, 1), BorderBrush = (Brush)Resources["SurfaceStrokeBrush"], Child = new Grid { ColumnSpacing = 10, ColumnDefinitions = { new ColumnDefinition { Width = GridLength.Auto }, new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }, new ColumnDefinition { Width = GridLength.Auto }, new ColumnDefinition { Width = GridLength.Auto }, new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }, new ColumnDefinition { Width = GridLength.Auto } }, Children = { statusIcon, new StackPanel { Children = { title, status, progress } }, closeButton } } };
+        Border details = new() { Padding = new Thickness(18, 9, 12, 9), BorderThickness = new Thickness(0, 0, 0, 1), BorderBrush = (Brush)Application.Current.Resources["SurfaceStrokeBrush"], Child = new Grid { ColumnSpacing = 10, ColumnDefinitions = { new ColumnDefinition { Width = GridLength.Auto }, new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }, new ColumnDefinition { Width = GridLength.Auto }, new ColumnDefinition { Width = GridLength.Auto }, new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }, new ColumnDefinition { Width = GridLength.Auto } }, Children = { statusIcon, new StackPanel { Children = { title, status, progress } }, closeButton } } };
         body.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         body.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         body.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
@@ -85,7 +85,7 @@ public sealed partial class MainWindow
         _profileResultsWindow = window;
         window.Activate();
 
-        DesktopProfileTask[] profileTasks = DesktopProfilingResultParser.CopyTasks(_browser.SelectedCatalog);
+        DesktopProfileTask[] profileTasks = _currentPackageContext?.ProfileTasks.ToArray() ?? [];
         List<ProfileRun> runs = [];
         string? profiledSourcePath = null;
         List<(StackPanel Panel, StackPanel Rows, RichTextBlock Log, TabView Tabs, ScrollViewer Scroll)> runViews = [];
@@ -226,7 +226,7 @@ public sealed partial class MainWindow
                 string resultTitle = request.ProfileRuns <= 1 ? "Validation" : $"{request.ProfileRuns} measured executions";
                 title.Text = $"{resultTitle} completed with errors";
                 // The error dialog is not awaited.
-                _ = ShowDialogAsync("Profile run failed", exception);
+                _ = ShowErrorDialogAsync("Profile run failed", exception);
             }
         }
     }

@@ -306,7 +306,7 @@ public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window
                 new PointerEventHandler((_, e) =>
                 {
                     PointerPoint p = e.GetCurrentPoint(logScrollViewer);
-                    if (Math.Abs(p.Properties.MouseWheelDelta) > Math.Abs(p.Properties.HorizontalMouseWheelDelta))
+                    if (!p.Properties.IsHorizontalMouseWheel)
                     {
                         e.Handled = true;
                     }
@@ -996,8 +996,8 @@ window.__pygmyAppVersion = {{appVersion}};
         };
         if (fitStatistics)
         {
-            scroll.Loaded += (_, _) => FitTaskStatisticsRows(rows, scroll);
-            scroll.SizeChanged += (_, _) => FitTaskStatisticsRows(rows, scroll);
+            // KeepRowsFillingScroll refits on load and on every size change itself.
+            KeepRowsFillingScroll(rows, scroll);
         }
 
         return scroll;
