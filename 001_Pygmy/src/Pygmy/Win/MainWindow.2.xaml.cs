@@ -101,7 +101,7 @@ public sealed partial class MainWindow : Window
 
                     if (request.RunMode is DtexecRunMode.Profile)
                     {
-                        await ShowDtexecProfileDialogAsync(request);
+                        await StartProfilingAsync(request);
                     }
                     else
                     {

@@ -64,6 +64,7 @@ public sealed partial class MainWindow
             _currentCatalogContent = content;
             _currentPackageContext = null;
             SetLastCatalogClient(source.Client);
+            _catalogConnectionStore.Save(source.Client.Options);
             RefreshCurrentFileContextMenu();
             HideReloadButton();
             RefreshOpenInVsButton();
