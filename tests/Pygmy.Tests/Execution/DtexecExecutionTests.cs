@@ -49,6 +49,33 @@ public class DtexecExecutionTests
     }
 
     [Fact]
+    public async Task AProjectEntryRunsFromTheIspac()
+    {
+        var ispac = Path.Combine(TestData.CreateTempDirectory(), "Sales.ispac");
+        using (var archive = System.IO.Compression.ZipFile.Open(ispac, System.IO.Compression.ZipArchiveMode.Create))
+        {
+            System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(archive, TestData.PathOf("Sample.dtsx"), "Load%20Sales.dtsx");
+        }
+
+        var request = FileRequest(ispac);
+        var (result, lines) = await RunAsync(new DtexecExecutionRequest
+        {
+            Target = new DtexecExecutionTarget(DtexecExecutionTargetKind.Project, ispac, "Load Sales.dtsx", "Load Sales"),
+            DtexecPath = request.DtexecPath,
+            ReportingOptions = DtexecReportingOptions.Progress
+        });
+        var (missing, _) = await RunAsync(new DtexecExecutionRequest
+        {
+            Target = new DtexecExecutionTarget(DtexecExecutionTargetKind.Project, ispac, "Other.dtsx", "Other"),
+            DtexecPath = request.DtexecPath
+        });
+
+        Assert.Equal(0, result.ExitCode);
+        Assert.Contains(lines, line => line.Text.Trim() == "Source: Prepare");
+        Assert.Equal(1, missing.ExitCode);
+    }
+
+    [Fact]
     public async Task AMissingPackageFailsWithClassifiedErrorLines()
     {
         var (result, lines) = await RunAsync(FileRequest(Path.Combine(TestData.CreateTempDirectory(), "Missing.dtsx")));
@@ -122,5 +149,41 @@ public class DtexecExecutionTests
         Assert.Equal(["pw", "s3"], project.SensitiveValues);
         Assert.Equal("\"DTExec.exe\" \"/Decrypt\" \"********\"",
             DtexecCommandBuilder.MaskSensitiveValues("\"DTExec.exe\" \"/Decrypt\" \"pw\"", project.SensitiveValues));
+    }
+}
+
+public class DebugHostOutputTests
+{
+    [Fact]
+    public async Task DebugHostRecordsBecomeDebugEventLinesThatTheCollectorTimes()
+    {
+        string Record(string name, string time, string message = "") =>
+            $"PYGMY_DEBUG_EVENT\t<Event><Name>{name}</Name><SourceName>Load</SourceName><SourceGuid>{{A1}}</SourceGuid><ExecutionGuid>{{E1}}</ExecutionGuid><StartTime>{time}</StartTime><Message>{message}</Message></Event>";
+        var script = string.Join("\n", new[]
+        {
+            Record("OnPreExecute", "2026-01-01T10:00:00"),
+            Record("OnInformation", "2026-01-01T10:00:01", "rows ready"),
+            Record("OnError", "2026-01-01T10:00:01", "secret failed"),
+            Record("OnPostExecute", "2026-01-01T10:00:03"),
+            "PYGMY_DEBUG_EVENT\t<Event>"
+        }.Select(line => $"echo '{line}'"));
+        var command = new DtexecCommand("/bin/sh", ["-c", script], ["secret"])
+        {
+            Engine = PackageExecutionEngine.VisualStudioDebug,
+            ReportingOptions = DtexecReportingOptions.Errors
+        };
+        List<DtexecOutputLine> lines = [];
+
+        var result = await new DtexecExecutionService().ExecuteAsync(command, null, line => { lock (lines) lines.Add(line); }, CancellationToken.None);
+
+        Assert.Equal(new DtexecExecutionResult(0, false), result);
+        var complete = lines.Where(line => !line.IsPartial).ToList();
+        Assert.Equal(["OnPreExecute", "OnInformation", "OnError", "OnPostExecute", null], complete.Select(line => line.DebugEvent?.Name));
+        Assert.True(complete[1].IsHidden);
+        Assert.Equal((DtexecOutputSeverity.Error, false), (complete[2].Severity, complete[2].IsHidden));
+        Assert.Equal("[OnError] Load: ******** failed", complete[2].Text);
+        var collector = new DtexecProfileCollector();
+        complete.ForEach(collector.AddLine);
+        Assert.Equal(TimeSpan.FromSeconds(3), Assert.Single(collector.Spans).Duration);
     }
 }
