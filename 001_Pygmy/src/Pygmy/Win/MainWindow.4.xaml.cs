@@ -346,6 +346,8 @@ public sealed partial class MainWindow : Window
                     valueTextBox.SetWarningMarker(null);
                 }
             };
+            profileRuns.Loaded += ProfileRuns_Loaded;
+            profileRuns.GotFocus += ProfileRuns_GotFocus;
             // Applies the 1–5 range again each time the box takes focus.
             profileRuns.GotFocus += (_, _) =>
             {
@@ -447,13 +449,7 @@ public sealed partial class MainWindow : Window
                 MinWidth = 96
             };
 
-            modeSelector.SelectionChanged += (_, _) =>
-            {
-                var selectedMode = GetSelectedRunMode(modeSelector);
-                modeDescription.Text = GetRunModeDescription(selectedMode);
-                executeButton.Content = selectedMode.ToString();
-                profileOptions.Visibility = selectedMode == DtexecRunMode.Profile ? Visibility.Visible : Visibility.Collapsed;
-            };
+            modeSelector.SelectionChanged += ModeSelector_SelectionChanged;
             // SelectedIndex was set before the SelectionChanged handler was attached, so the initial
             // visibility is set here directly.
             profileOptions.Visibility = initialRunMode == DtexecRunMode.Profile ? Visibility.Visible : Visibility.Collapsed;
@@ -720,6 +716,7 @@ public sealed partial class MainWindow : Window
                     executeSetupSurface
                 }
             };
+            executeOverlay.PointerPressed += RetainExecuteDialogTarget;
             // Presses that reach the backdrop during a resize are marked handled.
             executeOverlay.PointerPressed += (_, e) =>
             {
