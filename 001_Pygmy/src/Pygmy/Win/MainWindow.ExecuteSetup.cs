@@ -13,23 +13,21 @@ internal sealed class NumberBoxInlineWarningMarker : Grid
 internal static class VisualTreeSearch
 {
     /// <summary>The first element under root with this name, depth first.</summary>
-    public static DependencyObject? FindDescendant(this DependencyObject root, string name)
+    public static DependencyObject? FindDescendant(this DependencyObject root, string name) =>
+        root.Descendants().FirstOrDefault(child => child is FrameworkElement element && element.Name == name);
+
+    /// <summary>Every element under root, depth first.</summary>
+    public static IEnumerable<DependencyObject> Descendants(this DependencyObject root)
     {
         for (var index = 0; index < VisualTreeHelper.GetChildrenCount(root); index++)
         {
             var child = VisualTreeHelper.GetChild(root, index);
-            if (child is FrameworkElement { Name: var childName } && childName == name)
+            yield return child;
+            foreach (var descendant in child.Descendants())
             {
-                return child;
-            }
-
-            if (child.FindDescendant(name) is { } found)
-            {
-                return found;
+                yield return descendant;
             }
         }
-
-        return null;
     }
 }
 

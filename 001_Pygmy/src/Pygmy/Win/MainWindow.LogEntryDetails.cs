@@ -79,23 +79,10 @@ public sealed partial class MainWindow
     /// <summary>Tightens a dialog's command buttons once its template is loaded.</summary>
     private static void UseCompactDialogButtons(ContentDialog dialog)
     {
-        foreach (var button in Descendants(dialog).OfType<Button>())
+        foreach (var button in dialog.Descendants().OfType<Button>())
         {
             button.MinWidth = 0;
             button.Padding = new Thickness(12, 4, 12, 5);
-        }
-    }
-
-    private static IEnumerable<DependencyObject> Descendants(DependencyObject root)
-    {
-        for (var index = 0; index < VisualTreeHelper.GetChildrenCount(root); index++)
-        {
-            var child = VisualTreeHelper.GetChild(root, index);
-            yield return child;
-            foreach (var descendant in Descendants(child))
-            {
-                yield return descendant;
-            }
         }
     }
 }
