@@ -138,16 +138,18 @@ internal static class VisualStudioDebugService
         $ErrorActionPreference = 'Stop'
         $managedDts = Join-Path $RuntimeDirectory 'Microsoft.SqlServer.ManagedDTS.dll'
         if (Test-Path $managedDts) { Add-Type -Path $managedDts } else { [void][Reflection.Assembly]::LoadWithPartialName('Microsoft.SqlServer.ManagedDTS') }
-        Add-Type -ReferencedAssemblies ([AppDomain]::CurrentDomain.GetAssemblies() | Where-Object { $_.GetName().Name -eq 'Microsoft.SqlServer.ManagedDTS' } | ForEach-Object { $_.Location }), 'System.Xml' -TypeDefinition @'
+        Add-Type -ReferencedAssemblies ([AppDomain]::CurrentDomain.GetAssemblies() | Where-Object { $_.GetName().Name -eq 'Microsoft.SqlServer.ManagedDTS' } | ForEach-Object { $_.Location }), 'System.Xml', 'System.Xml.Linq' -TypeDefinition @'
         using System;
         using Microsoft.SqlServer.Dts.Runtime;
         public class PygmyDebugEvents : DefaultEvents
         {
+            // One execution of the package: the id that pairs each task's pre- and post-execute events.
+            static readonly string RunGuid = Guid.NewGuid().ToString("B");
             static void Write(string name, DtsObject source, string message)
             {
                 string sourceName = "", sourceGuid = "", executionGuid = "";
                 var named = source as DtsContainer;
-                if (named != null) { sourceName = named.Name; sourceGuid = named.ID; executionGuid = named.ExecutionGuid.ToString("B"); }
+                if (named != null) { sourceName = named.Name; sourceGuid = named.ID; executionGuid = RunGuid; }
                 string now = DateTime.Now.ToString("o");
                 Console.WriteLine("PYGMY_DEBUG_EVENT\t" + new System.Xml.Linq.XElement("Event",
                     new System.Xml.Linq.XElement("Name", name),
