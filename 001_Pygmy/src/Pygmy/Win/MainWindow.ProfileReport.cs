@@ -411,7 +411,7 @@ public sealed partial class MainWindow
                 runs.Add(run);
                 runCsvRows[run.Number] = [["Task", "Source GUID", "Duration (ms)"],
                     .. run.Spans.Select(span => new[] { span.SourceName, span.SourceGuid, span.Duration?.TotalMilliseconds.ToString("0", System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty })];
-                if (number(run) <= runViews.Count)
+                if (run.Number <= runViews.Count)
                 {
                     var rows = runViews[run.Number - 1].Rows;
                     rows.Children.Clear();
@@ -429,7 +429,5 @@ public sealed partial class MainWindow
             number => DispatcherQueue.TryEnqueue(() => status.Text = $"Run {number} of {request.ProfileRuns}..."));
         _activeExecutionCancellations.Remove(cts);
         status.Text = $"{completed.Count} of {request.ProfileRuns} runs finished.";
-
-        static int number(ProfileRun run) => run.Number;
     }
 }

@@ -108,7 +108,7 @@ internal static class VisualStudioDebugService
     /// <summary>DtsDebugHost.exe of the extension's runtime for a target version: SQLServer2019 is the "150" runtime.</summary>
     internal static string GetDebugHostPath(VisualStudioInstance visualStudio, string targetServerVersion)
     {
-        var index = TargetSqlServerVersionOption.All.ToList().FindIndex(option => option.Value == targetServerVersion);
+        var index = TargetSqlServerVersionOption.IndexOf(targetServerVersion);
         var runtime = index < 0 ? "0" : (110 + 10 * index).ToString(System.Globalization.CultureInfo.InvariantCulture);
         return Path.Combine(visualStudio.InstallationPath, VisualStudioSsisIntegrationService.SsisExtensionDirectory, runtime, "Binn", "DtsDebugHost.exe");
     }

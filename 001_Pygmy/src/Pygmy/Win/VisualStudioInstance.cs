@@ -31,6 +31,20 @@ internal sealed record TargetSqlServerVersionOption(string Value, string Display
         new("SQLServer2025", "SQL Server 2025")
     ];
 
+    /// <summary>The option's place in All, oldest first; -1 for a value that is none of them.</summary>
+    public static int IndexOf(string? value)
+    {
+        for (var index = 0; index < All.Count; index++)
+        {
+            if (string.Equals(All[index].Value, value, StringComparison.OrdinalIgnoreCase))
+            {
+                return index;
+            }
+        }
+
+        return -1;
+    }
+
     /// <summary>The target version of what the SSIS product version saved: 11.x is SQL Server 2012 ... 17.x SQL Server 2025.</summary>
     public static string? FromProductVersion(string? productVersion)
     {

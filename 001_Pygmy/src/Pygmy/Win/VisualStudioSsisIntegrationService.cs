@@ -146,8 +146,7 @@ internal sealed class VisualStudioSsisIntegrationService
 
     public static bool SupportsTargetServerVersion(VisualStudioInstance visualStudio, string? targetServerVersion)
     {
-        int index = TargetSqlServerVersionOption.All.ToList().FindIndex(option =>
-            string.Equals(option.Value, targetServerVersion, StringComparison.OrdinalIgnoreCase));
+        int index = TargetSqlServerVersionOption.IndexOf(targetServerVersion);
         if (index < 0)
         {
             return false;
