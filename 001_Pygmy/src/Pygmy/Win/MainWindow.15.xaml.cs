@@ -377,7 +377,7 @@ public sealed partial class MainWindow : Window
                     picker.FileTypeChoices.Add("Word document", [".docx"]);
                     // A desktop WinUI picker needs an owner window handle; this uses the main window's
                     // handle, not the profile window's.
-                    InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
+                    InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(owner));
                     var file = await picker.PickSaveFileAsync();
                     if (file is null)
                     {

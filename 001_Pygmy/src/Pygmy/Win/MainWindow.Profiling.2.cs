@@ -36,18 +36,7 @@ public sealed partial class MainWindow
                owner._dtexecExecutionService, profileTasks);
             IReadOnlyList<ProfileRun> completedRuns = await profileRunner.RunAsync(command, request.Target.SourcePath,
                Path.GetDirectoryName(request.Target.SourcePath)!, request.ProfileRuns,
-               (number, line) => owner.DispatcherQueue.TryEnqueue(() =>
-               {
-                  // Run numbers are 1-based while runViews is 0-based.
-                  if (windowClosed || line.IsHidden)
-                     return;
-                  AppendOutputLine(runViews[number - 1].LogView, line, -1, 0);
-                  ScrollViewer scroll = runViews[number - 1].LogScrollViewer;
-                  // Layout is updated first so ScrollableHeight includes the line just added
-                  // before scrolling to the bottom.
-                  scroll.UpdateLayout();
-                  scroll.ChangeView(null, scroll.ScrollableHeight, null, true);
-               }),
+               AppendRunOutput,
                run =>
                {
                   // This is counted outside the queued lambda, so the finally block's telemetry
@@ -75,18 +64,7 @@ public sealed partial class MainWindow
                },
                CancellationToken.None,
                cts.Token,
-               number => owner.DispatcherQueue.TryEnqueue(() =>
-               {
-                  if (windowClosed)
-                     return;
-                  // The tab at index ProfileRuns is Performance, so a user viewing it is not moved
-                  // away.
-                  if (runTabs is not null && runTabs.SelectedIndex != this.request.ProfileRuns)
-                     runTabs.SelectedIndex = number - 1;
-                  SetRunStatus(number, "in progress");
-                  status.Text = $"Run {number} of {this.request.ProfileRuns} is running...";
-                  status.Visibility = Visibility.Visible;
-               }));
+               BeginRun);
             // The first failing run's exit code wins. Otherwise 0 means every requested run
             // finished; with 3 requested and 2 finished, the code is -1.
             ProfileRun? failedRun = completedRuns.FirstOrDefault(run => run.Result.ExitCode != 0);
@@ -128,19 +106,7 @@ public sealed partial class MainWindow
       {
          // Cancellation is reported with exit code 3 and the canceled flag.
          telemetryResult = new DtexecExecutionResult(3, true);
-         owner.DispatcherQueue.TryEnqueue(() =>
-         {
-            if (!windowClosed)
-            {
-               // An activeRunNumber of 0 is treated as run 1, and the clamp keeps the index inside
-               // runViews.
-               int active = Math.Clamp(activeRunNumber == 0 ? 1 : activeRunNumber,
-                  1, runViews.Count);
-               SetRunStatus(active, "canceled");
-               status.Text = "Profile canceled.";
-               status.Visibility = Visibility.Visible;
-            }
-         });
+         owner.DispatcherQueue.TryEnqueue(MarkProfileCanceled);
       }
       catch (Exception exception)
       {
@@ -167,24 +133,7 @@ public sealed partial class MainWindow
          _ = owner._telemetry.TrackExecutionCompletedAsync(executionId, request,
             telemetryResult ?? new DtexecExecutionResult(-1, cts.IsCancellationRequested),
             executionStopwatch.Elapsed, completedRunCount, telemetryErrorType);
-         owner.DispatcherQueue.TryEnqueue(() =>
-         {
-            // These run on the dispatcher, so the flag and the set change on the UI thread.
-            running = false;
-            owner._activeExecutionCancellations.Remove(cts);
-            if (!windowClosed)
-            {
-               progress.IsIndeterminate = false;
-               progress.Visibility = Visibility.Collapsed;
-               closeButton.Content = "Close";
-               PersistCsv();
-            }
-            else
-            {
-               // The token source is disposed here only once the window has closed.
-               cts.Dispose();
-            }
-         });
+         owner.DispatcherQueue.TryEnqueue(CompleteProfile);
       }
    }
 
