@@ -115,6 +115,8 @@ public class DtexecExecutionTests
         Assert.Equal(new DtexecExecutionResult(DtexecExecutionService.CanceledExitCode, true), result);
         Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(20));
         Assert.DoesNotContain(lines, line => line.Text.Contains("DTSER_SUCCESS"));
+        // The output window ends the log with its own closing line, which is not DTEXEC's error.
+        lines.Add(new DtexecOutputLine(DateTimeOffset.Now, "Execution canceled.", DtexecOutputSeverity.Error, IsDtexecFeedback: false));
         Assert.Equal(DtexecExecutionOutcome.Aborted, new DtexecExecutionFeedbackAnalyzer().GetExecutionOutcome(lines));
     }
 

@@ -110,7 +110,7 @@ public sealed partial class MainWindow : Window
                 // whether a cancel was requested.
                 result = new DtexecExecutionResult(-1, cts.IsCancellationRequested);
                 errorType = exception.GetType().Name;
-                owner.DispatcherQueue.TryEnqueue(() => AddLine(new DtexecOutputLine(DateTimeOffset.Now, "Failed to start " + request.RunnerDisplayName + ": " + exception.Message, DtexecOutputSeverity.Error)));
+                owner.DispatcherQueue.TryEnqueue(() => AddLine(new DtexecOutputLine(DateTimeOffset.Now, "Failed to start " + request.RunnerDisplayName + ": " + exception.Message, DtexecOutputSeverity.Error, IsDtexecFeedback: false)));
             }
 
             stopwatch.Stop();
@@ -127,8 +127,8 @@ public sealed partial class MainWindow : Window
                     progressBar.Visibility = Visibility.Collapsed;
                     executionStatusText.Text = string.Empty;
                     // The message is logged as Information only for exit code 0 without
-                    // cancellation.
-                    AddLine(new DtexecOutputLine(DateTimeOffset.Now, result.Canceled ? "Execution canceled." : $"{request.RunnerDisplayName} exited with code {result.ExitCode}.", result.ExitCode == 0 && !result.Canceled ? DtexecOutputSeverity.Information : DtexecOutputSeverity.Error));
+                    // cancellation. It is the app's line, not DTEXEC's, so the outcome ignores it.
+                    AddLine(new DtexecOutputLine(DateTimeOffset.Now, result.Canceled ? "Execution canceled." : $"{request.RunnerDisplayName} exited with code {result.ExitCode}.", result.ExitCode == 0 && !result.Canceled ? DtexecOutputSeverity.Information : DtexecOutputSeverity.Error, IsDtexecFeedback: false));
                     // The closing parenthesis is removed and re-added after the time. For example,
                     // "Run (pkg)" becomes "Run (pkg - 14:05:09)".
                     outputWindow.Title = $"{outputWindow.Title.TrimEnd(')')} - {DateTime.Now:HH:mm:ss})";

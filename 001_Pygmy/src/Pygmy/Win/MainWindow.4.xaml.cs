@@ -188,29 +188,7 @@ public sealed partial class MainWindow : Window
                 }
             };
             Grid.SetColumn(browseDtexecButton, 1);
-            browseDtexecButton.Click += async (_, _) =>
-            {
-                var picker = new FileOpenPicker();
-                picker.FileTypeFilter.Add(".exe");
-                // WinUI 3 desktop pickers need an owner window handle before they are shown.
-                InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
-                var chosen = await picker.PickSingleFileAsync();
-                if (chosen is null)
-                    return;
-
-                // Picking a file switches to Custom, so the chosen path is the one used on Execute.
-                customDtexecRadio.IsChecked = true;
-                // Paths are compared case-insensitively, so picking an already listed executable
-                // selects that entry instead of adding a duplicate.
-                if (dtexecSelector.Items.OfType<DtexecCandidate>().FirstOrDefault(candidate =>
-                        string.Equals(candidate.Path, chosen.Path, StringComparison.OrdinalIgnoreCase)) is not { } existing)
-                {
-                    existing = DtexecLocator.BuildCandidate(chosen.Path, "Custom path");
-                    dtexecSelector.Items.Insert(0, existing);
-                }
-
-                dtexecSelector.SelectedItem = existing;
-            };
+            browseDtexecButton.Click += SelectCustomDtexec_Click;
             systemDtexecRadio.Checked += (_, _) => UpdateDtexecSelectorState(dtexecSelector, customDtexecRow, browseDtexecButton);
             customDtexecRadio.Checked += (_, _) => UpdateDtexecSelectorState(dtexecSelector, customDtexecRow, browseDtexecButton);
 

@@ -538,8 +538,8 @@ public sealed partial class MainWindow : Window
             selectedMatchIndex = -1;
             issueMarkerRail.SizeChanged += (_, _) => ScheduleMarkerUpdate();
             outputBlock.SizeChanged += (_, _) => ScheduleMarkerUpdate();
-            wrapCheck.Checked += (_, _) => outputBlock.TextWrapping = TextWrapping.Wrap;
-            wrapCheck.Unchecked += (_, _) => outputBlock.TextWrapping = TextWrapping.NoWrap;
+            wrapCheck.Checked += WrapRadio_Click;
+            wrapCheck.Unchecked += NoWrapRadio_Click;
 
             // Restores the copy and save icons two seconds after a successful export.
             exportFeedbackTimer = owner.DispatcherQueue.CreateTimer();
@@ -588,35 +588,12 @@ public sealed partial class MainWindow : Window
 
             // Escape is handled only while the find overlay is open. Otherwise it is left for other
             // handlers.
-            outputRoot.KeyDown += (_, args) =>
-            {
-                if (args.Key == Windows.System.VirtualKey.Escape && findOverlay.Visibility == Visibility.Visible)
-                {
-                    args.Handled = true;
-                    findOverlay.Visibility = Visibility.Collapsed;
-                    // The log is re-rendered whenever the find overlay closes, just as it is after
-                    // every query change.
-                    RefreshVisibleOutput();
-                }
-            };
+            outputRoot.KeyDown += OutputWindow_KeyDown;
             findBox.TextChanged += (_, _) => RefreshVisibleOutput();
-            findBox.KeyDown += (_, args) =>
-            {
-                if (args.Key == Windows.System.VirtualKey.Enter)
-                {
-                    args.Handled = true;
-                    // The key event does not carry modifier state, so Shift is read from the keyboard.
-                    // Enter moves forward and Shift+Enter moves back.
-                    MoveMatch((Microsoft.UI.Input.InputKeyboardSource.GetKeyStateForCurrentThread(Windows.System.VirtualKey.Shift) & Windows.UI.Core.CoreVirtualKeyStates.Down) == 0 ? 1 : -1);
-                }
-            };
+            findBox.KeyDown += SearchBox_KeyDown;
             previousMatchButton.Click += (_, _) => MoveMatch(-1);
             nextMatchButton.Click += (_, _) => MoveMatch(1);
-            closeFindButton.Click += (_, _) =>
-            {
-                findOverlay.Visibility = Visibility.Collapsed;
-                RefreshVisibleOutput();
-            };
+            closeFindButton.Click += CloseSearch_Click;
             previousIssueButton.Click += (_, _) => SelectAdjacentIssue(direction: -1);
             nextIssueButton.Click += (_, _) => SelectAdjacentIssue(direction: 1);
             previousIssueShortcut = new()

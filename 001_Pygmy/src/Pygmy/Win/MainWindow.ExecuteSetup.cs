@@ -51,13 +51,13 @@ public sealed partial class MainWindow
 
         private bool IsVisualStudioRunMode() => IsVisualStudioEngineSelected();
 
-        /// <summary>The DTEXEC list and its browse button are used only with the custom program choice.</summary>
+        /// <summary>The DTEXEC list and its browse button show only with the custom program choice.</summary>
         private void UpdateDtexecSelectorState(ComboBox selector, FrameworkElement customRow, Button browseButton)
         {
             var custom = customDtexecRadio.IsChecked == true;
             selector.IsEnabled = custom;
             browseButton.IsEnabled = custom;
-            customRow.Opacity = custom ? 1 : 0.6;
+            customRow.Visibility = custom ? Visibility.Visible : Visibility.Collapsed;
         }
 
         private async Task RefreshEnginePanelsAsync()
