@@ -228,9 +228,9 @@ public sealed partial class MainWindow : Window
     dialog.Resources["ContentDialogMaxWidth"] = 720d;
     dialog.Resources["ContentDialogMaxHeight"] = 900d;
 
-        // Starting from the existing client means Opened skips the automatic connect, and matching
-        // options reuse it.
-        SsisCatalogClient? connectedClient = _catalogClient;
+        // Starting from the existing client means Opened lists its projects without connecting, and
+        // matching options reuse it. A client that never listed (a recent project's) connects anew.
+        SsisCatalogClient? connectedClient = _catalogClient is { Projects.Count: > 0 } ? _catalogClient : null;
         CatalogProjectListItem[] allProjects = [];
         var connecting = false;
         var dialogClosed = false;
@@ -262,6 +262,18 @@ public sealed partial class MainWindow : Window
         }
 
         var chosen = default(CatalogProjectListItem?);
+        var openOnDoubleTap = false;
+
+        void ShowConnectedProjects()
+        {
+            allProjects = connectedClient!.Projects.Select(project => new CatalogProjectListItem(project)).ToArray();
+            filterBox.IsEnabled = true;
+            UpdateFilter();
+            connectionMessage.Text = $"Connected. {allProjects.Length} project(s).";
+            // Open is enabled once projects exist; the result check after ShowAsync still
+            // needs a chosen project.
+            dialog.IsPrimaryButtonEnabled = allProjects.Length > 0;
+        }
 
         async Task ConnectAsync()
         {
@@ -291,11 +303,11 @@ public sealed partial class MainWindow : Window
 
             // An indeterminate (null) check box counts as checked.
             var options = new SsisCatalogConnectionOptions(serverBox.Text.Trim(), authentication, userNameBox.Text.Trim(), encryptCheckBox.IsChecked != false, trustCertificateCheckBox.IsChecked != false);
-            // When the options equal the current client's, nothing reconnects. Open stays enabled
-            // only if a project is already chosen.
+            // When the options equal the current client's, nothing reconnects: its projects are
+            // listed again.
             if (connectedClient is not null && connectedClient.Options.Equals(options))
             {
-                dialog.IsPrimaryButtonEnabled = chosen is not null;
+                ShowConnectedProjects();
                 return;
             }
 
@@ -332,18 +344,13 @@ public sealed partial class MainWindow : Window
                     return;
                 }
 
-                // The old client is disposed only after the new one has inspected successfully.
-                // Nulling newClient keeps the finally block from disposing the client now in use.
-                connectedClient?.Dispose();
+                // The old client is released only after the new one has inspected successfully, and
+                // kept while the shown catalog project uses it. Nulling newClient keeps the finally
+                // block from disposing the client now in use.
+                ReleaseCatalogClient(connectedClient);
                 connectedClient = newClient;
                 newClient = null;
-                allProjects = connectedClient.Projects.Select(project => new CatalogProjectListItem(project)).ToArray();
-                filterBox.IsEnabled = true;
-                UpdateFilter();
-                connectionMessage.Text = $"Connected. {allProjects.Length} project(s).";
-                // Open is enabled once projects exist; the result check after ShowAsync still
-                // needs a chosen project.
-                dialog.IsPrimaryButtonEnabled = allProjects.Length > 0;
+                ShowConnectedProjects();
             }
             catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
             {
@@ -381,6 +388,7 @@ public sealed partial class MainWindow : Window
         {
             if (chosen is not null)
             {
+                openOnDoubleTap = true;
                 dialog.Hide();
             }
         };
@@ -392,6 +400,10 @@ public sealed partial class MainWindow : Window
             if (connectedClient is null)
             {
                 await ConnectAsync();
+            }
+            else
+            {
+                ShowConnectedProjects();
             }
         };
         // Marks the dialog closed and cancels any connect still running, so a late result is
@@ -413,7 +425,7 @@ public sealed partial class MainWindow : Window
 
             // A connected client is kept as the last client even when the dialog was cancelled.
             SetLastCatalogClient(connectedClient);
-            return result == ContentDialogResult.Primary && chosen is not null
+            return (result == ContentDialogResult.Primary || openOnDoubleTap) && chosen is not null
                 ? new CatalogProjectSource(connectedClient, chosen.Project.FolderName, chosen.Project.ProjectName)
                 : null;
         }
