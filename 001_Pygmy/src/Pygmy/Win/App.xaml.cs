@@ -34,6 +34,7 @@ public partial class App : Application
         {
             _startupException = ex;
             _telemetry.TrackException("Startup initialization", ex);
+            _ = _telemetry.FlushAsync();
         }
     }
 
@@ -51,6 +52,7 @@ public partial class App : Application
         catch (Exception ex)
         {
             _telemetry.TrackException("Startup failed", ex);
+            _ = _telemetry.FlushAsync();
             ShowStandaloneErrorWindow("Startup failed", ex);
             return;
         }
@@ -100,7 +102,8 @@ public partial class App : Application
 
     /// <summary>
     /// Once the main window exists, reports go through its dispatcher queue to reach the UI thread.
-    /// Before that, telemetry and a standalone window are used.
+    /// Before that, telemetry (written at once, as no window will flush it) and a standalone window
+    /// are used.
     /// </summary>
     private void ReportUnhandledException(string phase, Exception exception)
     {
@@ -111,6 +114,7 @@ public partial class App : Application
         }
 
         _telemetry.TrackException(phase, exception);
+        _ = _telemetry.FlushAsync();
         ShowStandaloneErrorWindow(phase, exception);
     }
 

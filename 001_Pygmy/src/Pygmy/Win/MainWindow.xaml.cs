@@ -270,8 +270,10 @@ return result;
 
 private async Task<PackagePasswordDialogResult?> ShowPackagePasswordDialogAsync(string filePath, byte[] content)
 {
-// The dialog is rebuilt and shown again after each rejected password or error; only a non-primary
-// result leaves the loop, returning null.
+// The dialog is rebuilt and shown again after each rejected password or error, keeping the message
+// and info texts that say why; only a non-primary result leaves the loop, returning null.
+var message = "The package cannot be opened.";
+var info = "This package is password-protected. Enter a password to decrypt and open it.\r\nThis password might be different from the Data Protection Password used in SQL Server 2005.";
 while (true)
 {
 var passwordBox = new PasswordBox
@@ -293,11 +295,11 @@ GroupName = "PackagePasswordUsage"
 };
 var messageText = new TextBlock
 {
-Text = "The package cannot be opened."
+Text = message
 };
 var infoText = new TextBlock
 {
-Text = "This package is password-protected. Enter a password to decrypt and open it.\r\nThis password might be different from the Data Protection Password used in SQL Server 2005.",
+Text = info,
 Margin = new Thickness(0, 0, 0, 12)
 };
 var panel = new StackPanel { Spacing = 12, Width = 520 }
@@ -321,7 +323,7 @@ try
 var result = SsisEncryptedPackageReader.Read(content, password);
 if (result.Status == EncryptedPackageReadStatus.InvalidPassword)
 {
-messageText.Text = $"{(Path.GetFileNameWithoutExtension(filePath))} -- The password is incorrect. Try again with a different password.";
+message = $"{(Path.GetFileNameWithoutExtension(filePath))} -- The password is incorrect. Try again with a different password.";
 passwordBox.Password = string.Empty;
 continue;
 }
@@ -338,7 +340,7 @@ return new PackagePasswordDialogResult(password, result.Content, updatedContentR
 }
 catch (InvalidDataException)
 {
-messageText.Text = $"{Path.GetFileNameWithoutExtension(filePath)} -- Incorrect format.";
+message = $"{Path.GetFileNameWithoutExtension(filePath)} -- Incorrect format.";
 passwordBox.Password = string.Empty;
 continue;
 }
@@ -346,11 +348,11 @@ catch (PasswordReapplyException e)
 {
 if (e.InnerException is null)
 {
-messageText.Text = $"{Path.GetFileNameWithoutExtension(filePath)} -- {e.Message}";
+message = $"{Path.GetFileNameWithoutExtension(filePath)} -- {e.Message}";
 }
 else
 {
-messageText.Text = $"{Path.GetFileNameWithoutExtension(filePath)} -- {e.Message} ({e.InnerException.Message})";
+message = $"{Path.GetFileNameWithoutExtension(filePath)} -- {e.Message} ({e.InnerException.Message})";
 }
 
 passwordBox.Password = string.Empty;
@@ -358,11 +360,11 @@ passwordBox.Password = string.Empty;
 // include it.
 if (e.InnerException is SsisEncryptedPackageReadException { Status: EncryptedPackageReadStatus.PasswordRequired })
 {
-infoText.Text = $"{Path.GetFileNameWithoutExtension(filePath)}{Environment.NewLine}{e.Message}{Environment.NewLine}Try it with a different password.";
+info = $"{Path.GetFileNameWithoutExtension(filePath)}{Environment.NewLine}{e.Message}{Environment.NewLine}Try it with a different password.";
 continue;
 }
 
-infoText.Text = $"{Path.GetFileNameWithoutExtension(filePath)}{Environment.NewLine}{e.Message} ({e.InnerException?.Message}){Environment.NewLine}Try it with a different password.";
+info = $"{Path.GetFileNameWithoutExtension(filePath)}{Environment.NewLine}{e.Message} ({e.InnerException?.Message}){Environment.NewLine}Try it with a different password.";
 continue;
 }
 }
