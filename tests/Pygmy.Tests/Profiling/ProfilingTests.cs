@@ -101,6 +101,22 @@ public class ProfilingTests
     }
 
     [Fact]
+    public void ADebugEventEndsTheConsoleLogBlockItInterrupts()
+    {
+        var collector = new DtexecProfileCollector();
+        DtexecOutputLine Line(string text) => new(DateTimeOffset.Now, text, DtexecOutputSeverity.Normal);
+
+        collector.AddLine(Line("Log:"));
+        collector.AddLine(Line("Name: OnInformation"));
+        collector.AddLine(Line("Message: first line"));
+        collector.AddLine(Line("") with { DebugEvent = new DebugExecutionEvent("OnPreExecute", "Load", "{B}", "{E}", "2026-01-01 10:00:00", "", "", "") });
+        collector.AddLine(Line("second line"));
+        collector.AddLine(Line("End Log"));
+
+        Assert.Equal("Load", Assert.Single(collector.Spans).SourceName);
+    }
+
+    [Fact]
     public void DurationComparisonPairsTasksByGuidAndSkipsFailedOrUnevenRuns()
     {
         var start = new DateTimeOffset(2026, 1, 1, 10, 0, 0, TimeSpan.Zero);

@@ -17,6 +17,7 @@ public partial class App : Application
     private MainWindow? _window;
     private Exception? _startupException;
     private readonly DesktopTelemetryService _telemetry = new();
+    private readonly DispatcherQueue _dispatcherQueue = DispatcherQueue.GetForCurrentThread();
 
     /// <summary>
     /// Handlers come first so later failures are reported. An InitializeComponent failure is stored
@@ -102,8 +103,8 @@ public partial class App : Application
 
     /// <summary>
     /// Once the main window exists, reports go through its dispatcher queue to reach the UI thread.
-    /// Before that, telemetry (written at once, as no window will flush it) and a standalone window
-    /// are used.
+    /// Before that, telemetry (written at once, as no window will flush it) and a standalone window,
+    /// shown on the UI thread the app started on, are used.
     /// </summary>
     private void ReportUnhandledException(string phase, Exception exception)
     {
@@ -115,7 +116,7 @@ public partial class App : Application
 
         _telemetry.TrackException(phase, exception);
         _ = _telemetry.FlushAsync();
-        ShowStandaloneErrorWindow(phase, exception);
+        _dispatcherQueue.TryEnqueue(() => ShowStandaloneErrorWindow(phase, exception));
     }
 
     /// <summary>

@@ -17,10 +17,11 @@ internal sealed class DtexecLocator
         AddSqlServerInstallPaths(paths, Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "SQL Server x86");
 
         // A listed path can be gone by now, so it is checked again before its version is read.
+        // Versions compare by number, newest first; an unreadable version sorts last.
         return paths
             .Where(pair => File.Exists(pair.Key))
             .Select(pair => BuildCandidate(pair.Key, pair.Value))
-            .OrderByDescending(candidate => candidate.Version, StringComparer.OrdinalIgnoreCase)
+            .OrderByDescending(candidate => Version.TryParse(NormalizeDisplayVersion(candidate.Version), out var version) ? version : null)
             .ThenBy(candidate => candidate.Path, StringComparer.OrdinalIgnoreCase)
             .ToList();
     }

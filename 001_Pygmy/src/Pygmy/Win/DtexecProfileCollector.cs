@@ -68,8 +68,9 @@ internal sealed class DtexecProfileCollector
         if (line.DebugEvent is { } debugEvent)
         {
             // Fields are cleared before and after so a debug event never mixes with leftovers from
-            // a console log block in progress.
+            // a console log block in progress; that block ends here.
             _fields.Clear();
+            _inLog = _inMessage = false;
             _fields["Name"] = debugEvent.Name;
             _fields["Source Name"] = debugEvent.SourceName;
             _fields["Source GUID"] = debugEvent.SourceGuid;

@@ -209,7 +209,11 @@ namespace Pygmy.Win
                     csvRows.Add([name, duration, .. metrics.Select(FormatRate), spans.Count.ToString(CultureInfo.InvariantCulture)]);
                 }
 
-                runCsvRows[run.Number] = csvRows;
+                lock (runCsvRows)
+                {
+                    runCsvRows[run.Number] = csvRows;
+                }
+
                 PersistCsv();
                 // A single child is the header alone. This check runs after the export update, so
                 // the CSV for an empty run holds only its header row.

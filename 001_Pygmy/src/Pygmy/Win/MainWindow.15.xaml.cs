@@ -93,8 +93,13 @@ public sealed partial class MainWindow : Window
 
             private void PersistCsv()
             {
-                // Export is shown and enabled only once some run or summary row exists.
-                exportCsvButton.IsEnabled = runCsvRows.Values.Any(rows => rows.Count > 0) || performanceCsvRows.Count > 0;
+                // Export is shown and enabled only once some run or summary row exists. The lock is
+                // the one the read-count callback takes while it adds rows in the background.
+                lock (runCsvRows)
+                {
+                    exportCsvButton.IsEnabled = runCsvRows.Values.Any(rows => rows.Count > 0) || performanceCsvRows.Count > 0;
+                }
+
                 exportCsvButton.Visibility = exportCsvButton.IsEnabled ? Visibility.Visible : Visibility.Collapsed;
             }
 
@@ -337,14 +342,17 @@ public sealed partial class MainWindow : Window
                 {
                     var csv = new StringBuilder("Run,Type,Source Path,Task,Event,Elapsed (ms),Description,Execution Time (ms),Package Duration (ms),DFT Sub-Goals Start,DFT Sub-Goals End,DFT Rows Extracted,Source Rows Changed,EDW Rows Committed,DFT Duration (ms),DFT Read (bytes),DFT Read (MB),DFT Read (MB/s),DFT Written (bytes),DFT Written (MB),DFT Written (MB/s),DFT Buffer (bytes),DFT Private Memory (MB),DFT Private Memory (MB/s),Host CPU (%),Host Memory Used (%),DFT Process CPU (%),DFT Process CPU (cores),DFT Process Threads,DFT Process Private Memory (MB),DFT Process I/O Read (MB/s),DFT Process I/O Write (MB/s),Records,Marks,HR Metrics\r\n");
                     // Runs are written in run-number order, whatever order the dictionary holds them
-                    // in.
-                    foreach (var entry in runCsvRows.OrderBy(entry => entry.Key))
+                    // in, under the lock the background read-count callback takes.
+                    lock (runCsvRows)
                     {
-                        foreach (var row in entry.Value)
+                        foreach (var entry in runCsvRows.OrderBy(entry => entry.Key))
                         {
-                            // Every row is padded or cut to 34 cells: missing cells stay empty and
-                            // values are quoted with inner quotes doubled, so 5"x becomes "5""x".
-                            csv.Append(string.Join(",", Enumerable.Range(0, 34).Select(index => row.ElementAtOrDefault(index) is { } value ? $"\"{value.Replace("\"", "\"\"")}\"" : string.Empty))).Append("\r\n");
+                            foreach (var row in entry.Value)
+                            {
+                                // Every row is padded or cut to 34 cells: missing cells stay empty and
+                                // values are quoted with inner quotes doubled, so 5"x becomes "5""x".
+                                csv.Append(string.Join(",", Enumerable.Range(0, 34).Select(index => row.ElementAtOrDefault(index) is { } value ? $"\"{value.Replace("\"", "\"\"")}\"" : string.Empty))).Append("\r\n");
+                            }
                         }
                     }
 
@@ -473,7 +481,7 @@ public sealed partial class MainWindow : Window
                                     rows.Remove(oldBaseline);
                                 }
 
-                                rows.Add(CreateProfilingStatementCsvRow(1, profiledSourcePath, "DFT Data Flow", phase, request.PreExecutionCountDescription, existing, request.PreExecutionCountSql, true));
+                                rows.Add(CreateProfilingStatementCsvRow(runNumber, profiledSourcePath, "DFT Data Flow", phase, request.PreExecutionCountDescription, existing, request.PreExecutionCountSql, true));
                             }
                         }
 

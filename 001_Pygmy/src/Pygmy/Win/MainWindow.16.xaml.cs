@@ -60,12 +60,27 @@ public sealed partial class MainWindow : Window
         dialog.Opened += delegate {
             passwordBox.Focus(FocusState.Programmatic);
         };
-        dialog.PrimaryButtonClick += delegate {
+        // An empty password, or one that does not decrypt the package, keeps the dialog open with
+        // the reason; a decrypting one becomes the result.
+        dialog.PrimaryButtonClick += delegate (ContentDialog sender, ContentDialogButtonClickEventArgs args) {
             if (string.IsNullOrWhiteSpace(passwordBox.Password))
             {
                 validationMessage.Text = "Enter a password before you continue.";
                 validationMessage.Visibility = Visibility.Visible;
+                args.Cancel = true;
+                return;
             }
+
+            var readResult = SsisEncryptedPackageReader.Read(content, passwordBox.Password);
+            if (readResult.Status != EncryptedPackageReadStatus.Decrypted)
+            {
+                validationMessage.Text = readResult.ErrorMessage ?? "The password is incorrect. Try again with a different password.";
+                validationMessage.Visibility = Visibility.Visible;
+                args.Cancel = true;
+                return;
+            }
+
+            result = new PackagePasswordDialogResult(passwordBox.Password, readResult.Content, null);
         };
         var dialogResult = await dialog.ShowAsync();
         // Cancel or dismissing the dialog always yields null.

@@ -388,11 +388,11 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        // Only an object-valued "context" is accepted; any other shape is ignored and the previous
-        // context stays.
+        // Only an object-valued or null "context" is accepted; any other shape is ignored and the
+        // previous context stays.
         if (string.Equals(type, "dtsx/currentPackageChanged", StringComparison.Ordinal)
             && document.RootElement.TryGetProperty("context", out var contextElement)
-            && contextElement.ValueKind == JsonValueKind.Object)
+            && contextElement.ValueKind is JsonValueKind.Object or JsonValueKind.Null)
         {
             try
             {

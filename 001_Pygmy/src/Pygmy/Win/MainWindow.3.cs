@@ -164,9 +164,9 @@ public sealed partial class MainWindow : Window
         var userNameBox = new TextBox { Header = "Login", Text = connection?.UserName ?? string.Empty };
         var passwordBox = new PasswordBox { Header = "Password" };
         var encryptCheckBox = new CheckBox { Content = "Encrypt connection", IsChecked = connection?.Encrypt ?? true };
-        // Encrypt and Trust server certificate both default to checked when there is no saved
-        // connection.
-        var trustCertificateCheckBox = new CheckBox { Content = "Trust server certificate", IsChecked = connection?.TrustServerCertificate ?? true };
+        // With no saved connection, Encrypt defaults to checked and Trust server certificate to
+        // unchecked, so the server certificate is validated.
+        var trustCertificateCheckBox = new CheckBox { Content = "Trust server certificate", IsChecked = connection?.TrustServerCertificate ?? false };
         var connectButton = new Button { Content = "Connect" };
         var connectProgress = new ProgressRing { IsActive = false, Width = 20, Height = 20, Visibility = Visibility.Collapsed };
         var connectionMessage = new TextBlock { TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };

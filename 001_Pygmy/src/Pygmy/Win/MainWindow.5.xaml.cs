@@ -329,11 +329,12 @@ public sealed partial class MainWindow : Window
                 property.ValueType,
                 valueText);
             // Without an isDuplicate callback nothing is a duplicate. Exactly one of Add and
-            // Overwrite ends up enabled.
+            // Overwrite ends up enabled, and Overwrite shows only for a duplicate.
             var duplicate = isDuplicate?.Invoke(candidateOverride) == true;
             pendingDuplicate = duplicate ? candidateOverride : null;
             addButton.IsEnabled = !duplicate;
             overwriteButton.IsEnabled = duplicate;
+            overwriteButton.Visibility = duplicate ? Visibility.Visible : Visibility.Collapsed;
         }
 
         managerSelector.SelectionChanged += (_, _) =>

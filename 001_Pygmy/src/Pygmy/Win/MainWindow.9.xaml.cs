@@ -467,7 +467,9 @@ public sealed partial class MainWindow : Window
                 elapsedTimer?.Stop();
                 return;
             }
-            executionStatusText.Text = $"{(command is null ? "Preparing launcher..." : "Running...")} {DateTime.Now - startedAt:mm\\:ss}";
+            // Whole minutes keep counting past an hour, so 1 h 5 min 9 s reads 65:09.
+            var elapsed = DateTime.Now - startedAt;
+            executionStatusText.Text = $"{(command is null ? "Preparing launcher..." : "Running...")} {(int)elapsed.TotalMinutes:00}:{elapsed:ss}";
         }
 
         /// <summary>

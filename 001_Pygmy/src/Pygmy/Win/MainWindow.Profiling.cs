@@ -93,7 +93,11 @@ public sealed partial class MainWindow
         TabView? runTabs = null;
         List<string[]> performanceCsvRows = [["Run No.", "ComponentGUID", "Component", "Duration", "ExecutionValue", "ExecutableID"]];
         Dictionary<int, List<string[]>> runCsvRows = [];
-        Button? exportCsvButton = null;
+        // Export sits in its own panel in the details row, which stays collapsed until a run ends.
+        Button exportCsvButton = ActionButton("💾", "Export CSV");
+        StackPanel exportPanel = new() { Visibility = Visibility.Collapsed, Children = { exportCsvButton } };
+        Grid.SetColumn(exportPanel, 3);
+        ((Grid)details.Child).Children.Add(exportPanel);
         TextBlock CenterText(string text) => T(text, 13, FontWeights.SemiBold, HorizontalAlignment.Center);
         // Wraps a result cell in a link to the matching task, or returns the plain cell when no
         // task has that GUID.
@@ -216,10 +220,11 @@ public sealed partial class MainWindow
                 statusIcon.Glyph = "✗";
                 statusIcon.Foreground = new SolidColorBrush(ColorHelper.FromArgb(255, 200, 0, 0));
                 title.Text = request.RunnerDisplayName + " failed";
-                status.Text = exception.Message;
                 closeButton.Content = "Close";
                 if (runTabs is null && runs.Count > 0) runs.RemoveAt(0);
                 UpdateRunLabel(1, "Failed");
+                // Without run tabs the run label goes to the status line, so the error follows it.
+                status.Text = exception.Message;
                 ((Microsoft.UI.Xaml.UIElement)exportCsvButton!.Parent).Visibility = Visibility.Collapsed;
                 // One run is reported as validation, and more runs as the count of measured
                 // executions.

@@ -161,6 +161,8 @@ public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 Tag = "profile-results-output"
             };
+            // The first build shows this run's output as the refresh path does.
+            AppendRichOutputLines(_profileResultsOutputBlock, request.OutputLines as List<DtexecOutputLine> ?? request.OutputLines.ToList());
             // handledEventsToo is true so the pointer handlers still run when the RichTextBlock
             // has already marked the event handled.
             _profileResultsOutputBlock.AddHandler(UIElement.PointerEnteredEvent, new PointerEventHandler(DtexecOutputBlock_PointerEntered), true);
@@ -375,8 +377,10 @@ public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window
             Grid logWrapper = new() { Tag = "profile-results-log-wrapper" };
             logWrapper.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
             logWrapper.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            logWrapper.Children.Add(_profileResultsErrorsFlyout.Content);
-            Grid.SetRow((FrameworkElement)_profileResultsErrorsFlyout.Content, 0);
+            // The summary card goes above the action area; the errors list stays the flyout's
+            // content only, since an element can have one parent.
+            logWrapper.Children.Add(results);
+            Grid.SetRow(results, 0);
 
             StackPanel actionArea = new() { Tag = "profile-results-action-area" };
             FrameworkElement separator = new Border
@@ -454,8 +458,9 @@ public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window
         }
         else
         {
-            Grid contentGrid = (Grid)_profileResultsWindow.Content;
-            ((Border)contentGrid.Children[0]).Child = CreateProfileReportSummary(
+            // The summary card is found by its tag; it sits below the window root's header.
+            Border content = (Border)_profileResultsWindow.Content.Descendants().First(element => element is Border { Tag: "profile-results-info-panel" });
+            content.Child = CreateProfileReportSummary(
                 profile,
                 durationText,
                 resultTitle,
