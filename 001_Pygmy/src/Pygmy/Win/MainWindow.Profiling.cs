@@ -68,8 +68,8 @@ public sealed partial class MainWindow
         // While a run is in progress, Close cancels the run. Once the run has ended, Close closes
         // the window.
         closeButton.Click += (_, _) => { if (running) cts.Cancel(); else window.Close(); };
-        // Closing mid-run only cancels the token. The token is disposed here only when nothing is
-        // running any more.
+        // Closing mid-run only cancels the token; the run disposes it when it ends. The token is
+        // disposed here only when nothing is running any more.
         window.Closed += (_, _) =>
         {
             windowClosed = true;
@@ -226,13 +226,18 @@ public sealed partial class MainWindow
                 // Without run tabs the run label goes to the status line, so the error follows it.
                 status.Text = exception.Message;
                 ((Microsoft.UI.Xaml.UIElement)exportCsvButton!.Parent).Visibility = Visibility.Collapsed;
-                // One run is reported as validation, and more runs as the count of measured
-                // executions.
-                string resultTitle = request.ProfileRuns <= 1 ? "Validation" : $"{request.ProfileRuns} measured executions";
+                // One run is reported as a validation or an execution, and more runs as the count
+                // of measured executions.
+                string resultTitle = request.ProfileRuns <= 1 ? request.ValidateOnly ? "Validation" : "Execution" : $"{request.ProfileRuns} measured executions";
                 title.Text = $"{resultTitle} completed with errors";
                 // The error dialog is not awaited.
                 _ = ShowErrorDialogAsync("Profile run failed", exception);
             }
+        }
+        finally
+        {
+            // A window closed mid-run only cancelled the token, so it is disposed once the run ends.
+            if (windowClosed) cts.Dispose();
         }
     }
 }
