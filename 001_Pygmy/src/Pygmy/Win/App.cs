@@ -326,7 +326,7 @@ internal sealed record LogEntryPresentation(
         var range = MapMatch(start, length);
         // Emphasis is dropped unless the whole range fits into the visible text, so it is never
         // shown half-drawn.
-        return range is { Item2: > 0 } && range.Value.Item2 == length ? range : null;
+        return range is { Length: > 0 } && range.Value.Length == length ? range : null;
     }
 }
 

@@ -141,7 +141,7 @@ namespace Pygmy.Win
             {
                 // Run numbers start at 1, so runViews is indexed by Number - 1, while runCsvRows
                 // is keyed by the number itself.
-                var table = runViews[run.Number - 1].Item1;
+                var table = runViews[run.Number - 1].TaskView;
                 table.Children.Clear();
                 string[] headers = ["Task / Container", "Duration", "Rows In/sec", "Rows Out/sec", "Rows/Buffer", "Est. Bytes/Row", "KB In/sec", "KB Out/sec"];
                 table.Children.Add(CreateProfileTableRow(headers, true, null, null, null));

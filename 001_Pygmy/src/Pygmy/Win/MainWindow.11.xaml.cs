@@ -86,7 +86,7 @@ public sealed partial class MainWindow : Window
 
         internal void RenderRunTimeline(int number)
         {
-            var panel = runViews[number - 1].Item2;
+            var panel = runViews[number - 1].TimelineView;
             panel.Children.Clear();
             var profileRun = runs.FirstOrDefault(run => run.Number == number);
             if (profileRun is null || profileRun.Spans.Count == 0)
@@ -152,8 +152,8 @@ public sealed partial class MainWindow : Window
             owner.DispatcherQueue.TryEnqueue(() =>
             {
                 if (windowClosed || line.IsHidden) return;
-                AppendOutputLine(runViews[number - 1].Item3, line, -1, 0);
-                var scroll = runViews[number - 1].Item5;
+                AppendOutputLine(runViews[number - 1].LogView, line, -1, 0);
+                var scroll = runViews[number - 1].LogScrollViewer;
                 // Updates layout first so ScrollableHeight includes the new line.
                 scroll.UpdateLayout();
                 scroll.ChangeView(null, scroll.ScrollableHeight, null, true);

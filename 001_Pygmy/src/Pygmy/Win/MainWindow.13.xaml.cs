@@ -29,7 +29,7 @@ public sealed partial class MainWindow : Window
     private sealed partial class ProfileRunComparison
     {
         /// <summary>The enclosing RefreshPerformanceRows call's runs, and the task's spans per run.</summary>
-        public (IReadOnlyList<ProfileRun> completedRuns, ProfileRunPresenter presenter) ahp;
+        public (IReadOnlyList<ProfileRun> completedRuns, ProfileRunPresenter presenter) parent;
         public IGrouping<string, (int Number, ProfileSpan Span)> group = null!;
 
         internal ProfileDurationComparison CompareRun(int number)
@@ -37,21 +37,21 @@ public sealed partial class MainWindow : Window
             // Each run is compared with the run numbered one lower. FirstOrDefault passes null
             // when that run or this one is not among the completed runs.
             return ProfileDurationComparison.Compare(
-                ahp.completedRuns.FirstOrDefault(run => run.Number == number - 1),
-                ahp.completedRuns.FirstOrDefault(run => run.Number == number),
+                parent.completedRuns.FirstOrDefault(run => run.Number == number - 1),
+                parent.completedRuns.FirstOrDefault(run => run.Number == number),
                 group.Key);
         }
 
         internal int CountSpans(int number)
         {
-            return group.Count(item => item.Item1 == number);
+            return group.Count(item => item.Number == number);
         }
 
         internal string FormatRunDuration(int number)
         {
             List<ProfileSpan> spans = group
-                .Where(item => item.Item1 == number)
-                .Select(item => item.Item2)
+                .Where(item => item.Number == number)
+                .Select(item => item.Span)
                 .ToList();
             if (spans.Count == 0)
             {

@@ -53,10 +53,10 @@ namespace Pygmy.Win
                 throw;
             }
 
-            string text = ResolveViewerAssetPath();
+            string assetPath = ResolveViewerAssetPath();
             // The virtual host has to be mapped to the asset folder before any navigation, or
             // pages served from ViewerHostName will not resolve.
-            ViewerWebView.CoreWebView2.SetVirtualHostNameToFolderMapping(ViewerHostName, text, CoreWebView2HostResourceAccessKind.Allow);
+            ViewerWebView.CoreWebView2.SetVirtualHostNameToFolderMapping(ViewerHostName, assetPath, CoreWebView2HostResourceAccessKind.Allow);
             ViewerWebView.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
             ViewerWebView.CoreWebView2.Settings.IsStatusBarEnabled = false;
             ViewerWebView.CoreWebView2.NavigationStarting += ViewerWebView_NavigationStarting;
@@ -76,17 +76,17 @@ namespace Pygmy.Win
                 {
                     // The trailing separator stops the prefix check below from matching a sibling
                     // folder whose name merely starts with the asset folder's name.
-                    string fullPath = Path.GetFullPath(ResolveViewerAssetPath()) + Path.DirectorySeparatorChar;
+                    string assetFolder = Path.GetFullPath(ResolveViewerAssetPath()) + Path.DirectorySeparatorChar;
                     // Removes the "img:" prefix. GetFullPath resolves any ".." in the key, so the
                     // StartsWith check below sees the real target.
-                    string text = Path.GetFullPath(Path.Combine(fullPath, task.IconKey.Substring(4).Replace('/', Path.DirectorySeparatorChar)));
+                    string iconPath = Path.GetFullPath(Path.Combine(assetFolder, task.IconKey.Substring(4).Replace('/', Path.DirectorySeparatorChar)));
                     // Keys that resolve outside the asset folder, or to a missing file, leave the
                     // image unchanged.
-                    if (text.StartsWith(fullPath, StringComparison.OrdinalIgnoreCase) && File.Exists(text))
+                    if (iconPath.StartsWith(assetFolder, StringComparison.OrdinalIgnoreCase) && File.Exists(iconPath))
                     {
                         // SVG files need SvgImageSource. Every other extension is loaded as a
                         // bitmap.
-                        image.Source = ((!Path.GetExtension(text).Equals(".svg", StringComparison.OrdinalIgnoreCase)) ? new BitmapImage(new Uri(text)) : ((ImageSource)new SvgImageSource(new Uri(text))));
+                        image.Source = Path.GetExtension(iconPath).Equals(".svg", StringComparison.OrdinalIgnoreCase) ? new SvgImageSource(new Uri(iconPath)) : new BitmapImage(new Uri(iconPath));
                     }
 
                     // An "img:" key never falls back to IconSvg, even when no file was loaded.
@@ -161,7 +161,7 @@ namespace Pygmy.Win
         private async Task<StandaloneProjectCreationDialogResult> ShowStandaloneProjectCreationDialogAsync(IReadOnlyList<VisualStudioInstance> visualStudios, string packagePath)
         {
             // Holds the dialog controls that the event handlers attached below read and update.
-            bh dialogState = new bh();
+            StandaloneProjectDialogState dialogState = new StandaloneProjectDialogState();
             dialogState.visualStudios = visualStudios;
             // With no Visual Studio install there is nothing to choose, so no dialog is shown.
             if (dialogState.visualStudios.Count == 0)
@@ -195,7 +195,7 @@ namespace Pygmy.Win
                 SelectedItem = targetSqlServerVersionOption
             };
             dialogState.visualStudioSelector = null;
-            StackPanel child = new StackPanel
+            StackPanel panel = new StackPanel
             {
                 Spacing = 12.0,
                 Children = { new TextBlock
@@ -216,20 +216,20 @@ namespace Pygmy.Win
                     ItemsSource = dialogState.visualStudios,
                     SelectedItem = selectedVisualStudio
                 };
-                dialogState.visualStudioSelector.SelectionChanged += dialogState.aae;
-                child.Children.Add(dialogState.visualStudioSelector);
+                dialogState.visualStudioSelector.SelectionChanged += dialogState.VisualStudioSelector_SelectionChanged;
+                panel.Children.Add(dialogState.visualStudioSelector);
             }
             else
             {
-                child.Children.Add(new TextBlock
+                panel.Children.Add(new TextBlock
                 {
                     Text = "Visual Studio: " + selectedVisualStudio.DisplayName,
                     TextWrapping = TextWrapping.Wrap
                 });
             }
 
-            child.Children.Add(dialogState.targetServerVersionSelector);
-            child.Children.Add(dialogState.projectNameTextBox);
+            panel.Children.Add(dialogState.targetServerVersionSelector);
+            panel.Children.Add(dialogState.projectNameTextBox);
             dialogState.passwordBox = null;
             if (defaults.RequiresPassword)
             {
@@ -239,7 +239,7 @@ namespace Pygmy.Win
                     MinWidth = 360.0,
                     Password = pkgPassword ?? string.Empty
                 };
-                child.Children.Add(dialogState.passwordBox);
+                panel.Children.Add(dialogState.passwordBox);
             }
 
             dialogState.validationMessage = new TextBlock
@@ -248,7 +248,7 @@ namespace Pygmy.Win
                 TextWrapping = TextWrapping.Wrap,
                 Visibility = Visibility.Collapsed
             };
-            child.Children.Add(dialogState.validationMessage);
+            panel.Children.Add(dialogState.validationMessage);
             ContentDialog contentDialog = new ContentDialog
             {
                 XamlRoot = RootGrid.XamlRoot,
@@ -256,40 +256,35 @@ namespace Pygmy.Win
                 PrimaryButtonText = "OK",
                 CloseButtonText = "Cancel",
                 DefaultButton = ContentDialogButton.Primary,
-                Content = child
+                Content = panel
             };
             if (dialogState.passwordBox != null)
             {
-                contentDialog.Opened += dialogState.aaf;
+                contentDialog.Opened += dialogState.Dialog_Opened;
             }
 
-            contentDialog.PrimaryButtonClick += dialogState.aag;
+            contentDialog.PrimaryButtonClick += dialogState.Dialog_PrimaryButtonClick;
             if (await contentDialog.ShowAsync() != ContentDialogResult.Primary)
             {
                 return null;
             }
 
             TargetSqlServerVersionOption targetServerVersion = dialogState.targetServerVersionSelector.SelectedItem as TargetSqlServerVersionOption;
-            if (targetServerVersion == null || (dialogState.visualStudios.Count > 1 && !(dialogState.visualStudioSelector?.SelectedItem is VisualStudioInstance)))
+            if (targetServerVersion == null || (dialogState.visualStudios.Count > 1 && dialogState.visualStudioSelector?.SelectedItem is not VisualStudioInstance))
             {
                 return null;
             }
 
             // With one install there is no selector, so the earlier choice is kept.
-            selectedVisualStudio = (dialogState.visualStudios.Count == 1) ? selectedVisualStudio : (VisualStudioInstance)dialogState.visualStudioSelector.SelectedItem;
+            selectedVisualStudio = dialogState.visualStudios.Count == 1 ? selectedVisualStudio : (VisualStudioInstance)dialogState.visualStudioSelector.SelectedItem;
             string password = dialogState.passwordBox?.Password;
             if (defaults.RequiresPassword)
             {
                 PackagePasswordValidationResult packagePasswordValidationResult = SsisPackagePasswordValidator.Validate(packagePath, password);
                 // A result that is not Valid is accepted only if the user confirms it.
                 // Declining cancels the whole dialog.
-                bool rejected = packagePasswordValidationResult != PackagePasswordValidationResult.Valid;
-                if (rejected)
-                {
-                    rejected = !await ConfirmUnverifiedPackagePasswordAsync(packagePath, packagePasswordValidationResult, password);
-                }
-
-                if (rejected)
+                if (packagePasswordValidationResult != PackagePasswordValidationResult.Valid
+                    && !await ConfirmUnverifiedPackagePasswordAsync(packagePath, packagePasswordValidationResult, password))
                 {
                     return null;
                 }

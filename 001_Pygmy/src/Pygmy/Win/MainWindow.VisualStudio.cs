@@ -119,7 +119,7 @@ public sealed partial class MainWindow
     private readonly PackagePasswordSheetDialog _packagePasswordSheetDialog = new();
 
     /// <summary>The state of the standalone project dialog and its handlers.</summary>
-    private sealed class bh
+    private sealed class StandaloneProjectDialogState
     {
         public IReadOnlyList<VisualStudioInstance> visualStudios = [];
         public TextBox projectNameTextBox = null!;
@@ -129,7 +129,7 @@ public sealed partial class MainWindow
         public TextBlock validationMessage = null!;
 
         /// <summary>Another install offers other target versions; the selection is kept where it still fits.</summary>
-        public void aae(object sender, SelectionChangedEventArgs e)
+        public void VisualStudioSelector_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (visualStudioSelector?.SelectedItem is not VisualStudioInstance visualStudio)
             {
@@ -142,12 +142,12 @@ public sealed partial class MainWindow
             targetServerVersionSelector.SelectedItem = options.FirstOrDefault(option => option.Value == current) ?? options[^1];
         }
 
-        public void aaf(ContentDialog sender, ContentDialogOpenedEventArgs args)
+        public void Dialog_Opened(ContentDialog sender, ContentDialogOpenedEventArgs args)
         {
             passwordBox?.Focus(FocusState.Programmatic);
         }
 
-        public void aag(ContentDialog sender, ContentDialogButtonClickEventArgs args)
+        public void Dialog_PrimaryButtonClick(ContentDialog sender, ContentDialogButtonClickEventArgs args)
         {
             var problem = string.IsNullOrWhiteSpace(projectNameTextBox.Text) || projectNameTextBox.Text.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0
                     ? "Enter a project name that can be a file name."
