@@ -101,7 +101,7 @@ public class EncryptedPackageTests
     {
         var content = EncryptAll(Encoding.UTF8.GetString(EncryptSensitive("right")), "right", SsisEncryptionAlgorithm.Aes256);
 
-        var changed = SsisEncryptedPackagePasswordWriter.ChangePasswords(content, "right", ToForeverDecryptable: true);
+        var changed = SsisEncryptedPackagePasswordWriter.ChangePasswords(content, "right", legacyKeyDerivation: true);
 
         Assert.NotEqual(XElement.Parse(Encoding.UTF8.GetString(content)).Attribute("Salt")!.Value,
             XElement.Parse(Encoding.UTF8.GetString(changed.Content)).Attribute("Salt")!.Value);
@@ -112,7 +112,7 @@ public class EncryptedPackageTests
         Assert.Equal(PackagePasswordValidationResult.Valid, SsisPackagePasswordValidator.Validate(inner, "right"));
         Assert.NotEqual(Encoding.UTF8.GetString(reopened.Content), Encoding.UTF8.GetString(SsisEncryptedPackageReader.Read(content, "right").Content));
 
-        var modern = SsisEncryptedPackagePasswordWriter.ChangePasswords(content, "right", ToForeverDecryptable: false);
+        var modern = SsisEncryptedPackagePasswordWriter.ChangePasswords(content, "right", legacyKeyDerivation: false);
         Assert.Equal("PBKDF2-SHA256", XElement.Parse(Encoding.UTF8.GetString(modern.Content)).Attribute("KeyAlgorithm")?.Value);
         Assert.Equal(EncryptedPackageReadStatus.Decrypted, SsisEncryptedPackageReader.Read(modern.Content, "right").Status);
     }

@@ -268,7 +268,7 @@ public sealed partial class MainWindow : Window
             // The current value is shown only for string properties, so SecureString values are
             // never displayed.
             if (string.Equals(property.ValueType, "System.String", StringComparison.OrdinalIgnoreCase)
-                && extractionService.TryGetConnectionManagerPropertyValue(manager, property.Name, out var currentValue, out _))
+                && connectionManagerPropertyService.TryGetConnectionManagerPropertyValue(manager, property.Name, out var currentValue, out _))
             {
                 currentValueTextBox.Text = currentValue;
                 currentValueTextBox.Visibility = Visibility.Visible;
@@ -312,7 +312,7 @@ public sealed partial class MainWindow : Window
             // box is ignored.
             var valueText = property.ValueType == "System.Security.SecureString" ? valuePasswordBox.Password : newValueTextBox.Text;
             // Because required is false, an empty value passes this check.
-            if (!extractionService.IsValidExecutionConnectionManagerPropertyValue(property.ValueType, valueText, required: false, out var valueError))
+            if (!connectionManagerPropertyService.IsValidExecutionConnectionManagerPropertyValue(property.ValueType, valueText, required: false, out var valueError))
             {
                 validationMessage.Text = valueError;
                 validationMessage.Visibility = Visibility.Visible;
@@ -342,7 +342,7 @@ public sealed partial class MainWindow : Window
             var manager = managerSelector.SelectedItem as ExecutionConnectionManager;
             var properties = manager is null
                 ? []
-                : extractionService.GetExecutionConnectionManagerPropertyDescriptors(manager);
+                : connectionManagerPropertyService.GetExecutionConnectionManagerPropertyDescriptors(manager);
             propertySelector.ItemsSource = properties;
             propertySelector.DisplayMemberPath = nameof(ExecutionConnectionManagerPropertyDescriptor.Name);
             // An empty property list leaves no selection, and validation then disables both
@@ -370,7 +370,7 @@ public sealed partial class MainWindow : Window
             var manager = (ExecutionConnectionManager)managerSelector.SelectedItem!;
             var property = (ExecutionConnectionManagerPropertyDescriptor)propertySelector.SelectedItem!;
             var valueText = property.ValueType == "System.Security.SecureString" ? valuePasswordBox.Password : newValueTextBox.Text;
-            if (extractionService.TryCreateExecutionConnectionManagerPropertyOverride(
+            if (connectionManagerPropertyService.TryCreateExecutionConnectionManagerPropertyOverride(
                     manager,
                     property.Name,
                     valueText,

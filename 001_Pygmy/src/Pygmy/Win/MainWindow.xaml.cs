@@ -282,13 +282,13 @@ PlaceholderText = "Password",
 Width = 320
 };
 
-var doActionsRadio = new RadioButton
+var reapplyPasswordRadio = new RadioButton
 {
 Content = "Use the protection password also to decrypt the package",
 GroupName = "PackagePasswordUsage",
 IsChecked = true
 };
-var decrypActionsOnlyRadio = new RadioButton
+var decryptOnlyRadio = new RadioButton
 {
 Content = "Use the password only to decrypt Pygmy visualization",
 GroupName = "PackagePasswordUsage"
@@ -306,8 +306,8 @@ var panel = new StackPanel { Spacing = 12, Width = 520 }
 .WithChildren(
 messageText,
 infoText,
-doActionsRadio,
-decrypActionsOnlyRadio,
+reapplyPasswordRadio,
+decryptOnlyRadio,
 passwordBox);
 
 var dialog = await ShowUiMessageDialogAsync(
@@ -323,7 +323,7 @@ try
 var result = SsisEncryptedPackageReader.Read(content, password);
 if (result.Status == EncryptedPackageReadStatus.InvalidPassword)
 {
-message = $"{(Path.GetFileNameWithoutExtension(filePath))} -- The password is incorrect. Try again with a different password.";
+message = $"{Path.GetFileNameWithoutExtension(filePath)} -- The password is incorrect. Try again with a different password.";
 passwordBox.Password = string.Empty;
 continue;
 }
@@ -331,9 +331,9 @@ continue;
 EncryptedPackageReadResult? updatedContentResult = null;
 // Passwords are re-applied only when the first option, the default, is selected; the viewer
 // content is the decrypted result either way.
-if (!decrypActionsOnlyRadio.IsChecked.GetValueOrDefault())
+if (!decryptOnlyRadio.IsChecked.GetValueOrDefault())
 {
-updatedContentResult = SsisEncryptedPackagePasswordWriter.ChangePasswords(content, password, ToForeverDecryptable: true);
+updatedContentResult = SsisEncryptedPackagePasswordWriter.ChangePasswords(content, password, legacyKeyDerivation: true);
 }
 
 return new PackagePasswordDialogResult(password, result.Content, updatedContentResult);

@@ -19,7 +19,7 @@ internal sealed class PasswordReapplyException(string message, Exception? innerE
 /// <summary>
 /// Re-encrypts, in memory, every password-encrypted part of a package with a password: the
 /// whole-package envelope, element-level EncryptedData blocks and sensitive properties, each with a
-/// fresh salt and IV. ToForeverDecryptable keeps the key derivation SSIS itself reads; otherwise
+/// fresh salt and IV. legacyKeyDerivation keeps the key derivation SSIS itself reads; otherwise
 /// AES keys are derived with PBKDF2-SHA256.
 /// </summary>
 internal static class SsisEncryptedPackagePasswordWriter
@@ -27,7 +27,7 @@ internal static class SsisEncryptedPackagePasswordWriter
     private const string XmlEncryptionNamespace = "http://www.w3.org/2001/04/xmlenc#";
     private const int Pbkdf2Sha256Iterations = 100000;
 
-    public static EncryptedPackageReadResult ChangePasswords(byte[] content, string password, bool ToForeverDecryptable)
+    public static EncryptedPackageReadResult ChangePasswords(byte[] content, string password, bool legacyKeyDerivation)
     {
         ArgumentNullException.ThrowIfNull(content);
         ArgumentException.ThrowIfNullOrEmpty(password);
@@ -48,7 +48,7 @@ internal static class SsisEncryptedPackagePasswordWriter
         var document = Load(read.Content ?? content);
         foreach (var encryptedData in document.Descendants().Where(IsEncryptedData).ToList())
         {
-            encryptedData.ReplaceWith(Encrypt(DecryptElement(encryptedData, password), encryptedData, password, ToForeverDecryptable));
+            encryptedData.ReplaceWith(Encrypt(DecryptElement(encryptedData, password), encryptedData, password, legacyKeyDerivation));
         }
 
         foreach (var property in document.Descendants().Where(IsEncryptedProperty).ToList())
@@ -60,7 +60,7 @@ internal static class SsisEncryptedPackagePasswordWriter
         if (read.Status == EncryptedPackageReadStatus.Decrypted)
         {
             var envelope = XDocument.Load(new MemoryStream(content, writable: false)).Root!;
-            var replacement = Encrypt(packageXml, envelope, password, ToForeverDecryptable);
+            var replacement = Encrypt(packageXml, envelope, password, legacyKeyDerivation);
             return new EncryptedPackageReadResult(read.Status, Encoding.UTF8.GetBytes(new XDocument(replacement).ToString(SaveOptions.DisableFormatting)));
         }
 
