@@ -144,7 +144,7 @@ public class ProfilingTests
         var run = new ProfileRun(1, new DtexecExecutionResult(0, false),
             [new ProfileSpan("{A}", "Load <Customers>", "E", start, start.AddMilliseconds(1500))]);
 
-        var bytes = ProfileResultsDocumentBuilder.CreateProfileResultsPdf([new SelectedProfileRunExport(1, run)], [(1, run.Tasks.ToArray())]);
+        var bytes = ProfileResultsDocumentBuilder.CreateProfileResultsDocx([new SelectedProfileRunExport(1, run)], [(1, run.Tasks.ToArray())]);
 
         using var archive = new ZipArchive(new MemoryStream(bytes));
         Assert.NotNull(archive.GetEntry("[Content_Types].xml"));

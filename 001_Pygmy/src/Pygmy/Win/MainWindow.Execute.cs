@@ -203,7 +203,7 @@ public sealed partial class MainWindow
 
         internal void VisualStudioSelector_SelectionChanged(object sender, SelectionChangedEventArgs e) => PersistEngine();
 
-        internal void ReSizeExecuteSetup(double verticalChange)
+        internal void ResizeExecuteSetupBy(double verticalChange)
         {
             executeSetupSurface.Height = Math.Clamp(executeSetupResizeStartHeight + verticalChange, executeSetupMinHeight, executeSetupMaxHeight);
         }
@@ -232,7 +232,7 @@ public sealed partial class MainWindow
             // The offset is measured from the press point, not from the last move. With a start
             // height of 400, dragging 150px down asks for 550, which the clamp cuts to the maximum
             // if that is lower.
-            ReSizeExecuteSetup(pointerPosition.Y - executeSetupResizeStartY);
+            ResizeExecuteSetupBy(pointerPosition.Y - executeSetupResizeStartY);
             args.Handled = true;
         }
 

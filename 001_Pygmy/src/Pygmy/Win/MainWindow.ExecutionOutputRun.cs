@@ -102,7 +102,7 @@ public sealed partial class MainWindow : Window
             }
             catch (OperationCanceledException) when (cts.IsCancellationRequested)
             {
-                result = new DtexecExecutionResult(3, true);
+                result = new DtexecExecutionResult(DtexecExecutionService.CanceledExitCode, true);
             }
             catch (Exception exception)
             {

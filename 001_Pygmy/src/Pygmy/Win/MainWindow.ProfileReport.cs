@@ -56,7 +56,7 @@ public sealed partial class MainWindow
     private static double? JsonNumber(JsonObject profile, string name) =>
         profile[name] is JsonValue value && value.TryGetValue(out double number) ? number : null;
 
-    private static string? FormatFileCount(string label, string count) => string.IsNullOrEmpty(count) ? null : $"{label}: {count}";
+    private static string? FormatLabeledCount(string label, string count) => string.IsNullOrEmpty(count) ? null : $"{label}: {count}";
 
     private static string GetProfileResultTitle(DtexecExecutionRequest request, bool succeeded) =>
         (request.ValidateOnly ? "Validation " : "") + (succeeded ? "successfully" : "with errors");

@@ -57,8 +57,8 @@ public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window
         SolidColorBrush resultBadgeBrush = succeeded
             ? new SolidColorBrush(Microsoft.UI.Colors.ForestGreen)
             : new SolidColorBrush(Microsoft.UI.Colors.IndianRed);
-        string? warningsText = FormatFileCount("Warnings", FormatInteger(JsonNumber(profile, "warningMessageCount")));
-        string? errorsText = FormatFileCount("Errors", FormatInteger(JsonNumber(profile, "errorMessageCount")));
+        string? warningsText = FormatLabeledCount("Warnings", FormatInteger(JsonNumber(profile, "warningMessageCount")));
+        string? errorsText = FormatLabeledCount("Errors", FormatInteger(JsonNumber(profile, "errorMessageCount")));
 
         // These caches are cleared before any rebuild or refresh so find matches and expanders
         // never point at paragraphs from an earlier run. On the first call the output block is

@@ -105,7 +105,7 @@ public sealed partial class MainWindow
       catch (OperationCanceledException) when (cts.IsCancellationRequested)
       {
          // Cancellation is reported with exit code 3 and the canceled flag.
-         telemetryResult = new DtexecExecutionResult(3, true);
+         telemetryResult = new DtexecExecutionResult(DtexecExecutionService.CanceledExitCode, true);
          owner.DispatcherQueue.TryEnqueue(MarkProfileCanceled);
       }
       catch (Exception exception)

@@ -377,7 +377,7 @@ public sealed partial class MainWindow : Window
                             .ToArray();
                     // Both formats are built before the picker opens, so the choice only selects which
                     // bytes are written.
-                    var docx = CreateProfileResultsPdf(runResults, performanceResults);
+                    var docx = CreateProfileResultsDocx(runResults, performanceResults);
                     // Suggested name is the profiled file's stem plus "-profiling-" and a local
                     // yyyyMMdd-HHmmss stamp.
                     var picker = new FileSavePicker { SuggestedStartLocation = PickerLocationId.DocumentsLibrary, SuggestedFileName = $"{Path.GetFileNameWithoutExtension(profiledSourcePath)}-profiling-{DateTimeOffset.Now:yyyyMMdd-HHmmss}" };

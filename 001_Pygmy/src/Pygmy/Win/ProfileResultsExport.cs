@@ -25,7 +25,7 @@ internal static class ProfileResultsDocumentBuilder
 {
     private static readonly XNamespace W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
 
-    public static byte[] CreateProfileResultsPdf(
+    public static byte[] CreateProfileResultsDocx(
         IReadOnlyList<SelectedProfileRunExport> runResults,
         IReadOnlyList<(int RunNumber, ProfileTaskTiming[] Tasks)> performanceResults)
     {

@@ -105,7 +105,7 @@ internal static class SsisEncryptedPackagePasswordWriter
             null,
             PaddingMode.ISO10126,
             useSha256 ? HashAlgorithmName.SHA256 : null,
-            useSha256 ? Pbkdf2Sha256Iterations : 1000);
+            useSha256 ? Pbkdf2Sha256Iterations : SsisPasswordCryptography.LegacyPbkdf2Iterations);
         using var encryptor = cipher.CreateEncryptor();
         var encrypted = encryptor.TransformFinalBlock(plaintext, 0, plaintext.Length);
         XNamespace ns = original.Name.Namespace == XNamespace.None ? XmlEncryptionNamespace : original.Name.Namespace;

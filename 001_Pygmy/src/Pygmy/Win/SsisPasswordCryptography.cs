@@ -15,7 +15,7 @@ internal static class SsisPasswordCryptography
 {
     private const string Aes256CbcAlgorithm = "http://www.w3.org/2001/04/xmlenc#aes256-cbc";
     private const string TripleDesCbcAlgorithm = "http://www.w3.org/2001/04/xmlenc#tripledes-cbc";
-    private const int LegacyPbkdf2Iterations = 1000;
+    internal const int LegacyPbkdf2Iterations = 1000;
     private const int MaximumPbkdf2Iterations = 1000000;
 
     public static SymmetricAlgorithm CreateCipher(
