@@ -130,11 +130,10 @@ public sealed partial class MainWindow : Window
         try
         {
             var version = ResolveAppVersion();
-            var owner = this;
 
             if (!string.IsNullOrWhiteSpace(version))
             {
-                await DesktopAboutDialog.ShowAsync(Content.XamlRoot, version, owner);
+                await DesktopAboutDialog.ShowAsync(Content.XamlRoot, version, this);
                 return;
             }
 
@@ -143,7 +142,7 @@ public sealed partial class MainWindow : Window
                 Content.XamlRoot,
                 versionInfo.version,
                 versionInfo.updated,
-                owner);
+                this);
         }
         catch (Exception ex)
         {
@@ -634,9 +633,7 @@ public sealed partial class MainWindow : Window
             return informationalVersion;
         }
 
-        var assemblyVersion = NormalizeDisplayVersion(Assembly.GetExecutingAssembly().GetName().Version?.ToString());
-
-        return assemblyVersion;
+        return NormalizeDisplayVersion(Assembly.GetExecutingAssembly().GetName().Version?.ToString());
     }
 
     /// <summary>

@@ -768,12 +768,10 @@ string? packagePassword = null;
 // Encrypted packages ask for a password here instead of using the cached one.
 if (DtsxProtectionInspector.Inspect(_currentFilePath).IsEncrypted)
 {
-var enteredPassword = await PromptForPackagePasswordAsync(_currentFilePath);
+packagePassword = await PromptForPackagePasswordAsync(_currentFilePath);
 
-if (enteredPassword is null)
+if (packagePassword is null)
 return;
-
-packagePassword = enteredPassword;
 }
 
 var result = await DtsxConvertService.ConvertToProjectAsync(_currentFilePath, null, packagePassword: packagePassword);
@@ -782,7 +780,7 @@ if (result is not null)
 openPathAfterConversion = result.Value.ProjectPath;
 return;
 }
-catch (System.Exception ex)
+catch (Exception ex)
 {
 SetStatus("Failed to convert to project: " + ex.Message);
 }
