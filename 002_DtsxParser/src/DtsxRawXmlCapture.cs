@@ -71,9 +71,9 @@ public static class DtsxRawXmlCapture
             }
             // Column of '<' within its line. The fragment uses it as the most indentation to strip
             // from later lines.
-            var lineStart = start - lineStarts[lineInfo.LineNumber - 1];
+            var column = start - lineStarts[lineInfo.LineNumber - 1];
             element.AddAnnotation(new RawXmlAnnotation(
-                new DtsxRawXmlFragment(sourceXml, start, end - start, lineStart)));
+                new DtsxRawXmlFragment(sourceXml, start, end - start, column)));
         }
     }
 
