@@ -340,7 +340,7 @@ public sealed partial class MainWindow
     }
 
     // The older results window's small builders.
-    private static TextBlock T(string text, double fontSize = 13, Windows.UI.Text.FontWeight? weight = null, HorizontalAlignment alignment = HorizontalAlignment.Left) => new()
+    private static TextBlock CreateText(string text, double fontSize = 13, Windows.UI.Text.FontWeight? weight = null, HorizontalAlignment alignment = HorizontalAlignment.Left) => new()
     {
         Text = text,
         FontSize = fontSize,

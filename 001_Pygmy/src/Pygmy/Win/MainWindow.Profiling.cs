@@ -46,10 +46,10 @@ public sealed partial class MainWindow
         Window window = new() { Title = "Execution Results" };
         window.AppWindow.Resize(new Windows.Graphics.SizeInt32(940, 660));
         Grid body = new();
-        Border header = new() { Background = (Brush)Application.Current.Resources["RibbonBackgroundBrush"], Padding = new Thickness(18, 12, 12, 12), BorderThickness = new Thickness(0, 0, 0, 1), BorderBrush = (Brush)Application.Current.Resources["SurfaceStrokeBrush"], Child = new Grid { ColumnDefinitions = { new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }, new ColumnDefinition { Width = GridLength.Auto } }, ColumnSpacing = 12, Children = { new StackPanel { Children = { T("Execution results", 16, FontWeights.SemiBold), T($"Connection {request.ConnectionName} — {request.RunnerDisplayName} — {request.ProfileRuns} measured executions, {request.ProfileRunRest.TotalSeconds:N1} s rest.") } }, Icon("🗃") } } };
+        Border header = new() { Background = (Brush)Application.Current.Resources["RibbonBackgroundBrush"], Padding = new Thickness(18, 12, 12, 12), BorderThickness = new Thickness(0, 0, 0, 1), BorderBrush = (Brush)Application.Current.Resources["SurfaceStrokeBrush"], Child = new Grid { ColumnDefinitions = { new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }, new ColumnDefinition { Width = GridLength.Auto } }, ColumnSpacing = 12, Children = { new StackPanel { Children = { CreateText("Execution results", 16, FontWeights.SemiBold), CreateText($"Connection {request.ConnectionName} — {request.RunnerDisplayName} — {request.ProfileRuns} measured executions, {request.ProfileRunRest.TotalSeconds:N1} s rest.") } }, Icon("🗃") } } };
         FontIcon statusIcon = Icon("☕");
-        TextBlock title = T($"Execution: '{Path.GetFileName(request.Target.SourcePath)}'", 14, FontWeights.SemiBold);
-        TextBlock status = T($"{request.RunnerDisplayName} {(request.ProfileRuns > 1 ? $"profiler - 0 / {request.ProfileRuns}" : request.ValidateOnly ? "validation running..." : "execution running...")}");
+        TextBlock title = CreateText($"Execution: '{Path.GetFileName(request.Target.SourcePath)}'", 14, FontWeights.SemiBold);
+        TextBlock status = CreateText($"{request.RunnerDisplayName} {(request.ProfileRuns > 1 ? $"profiler - 0 / {request.ProfileRuns}" : request.ValidateOnly ? "validation running..." : "execution running...")}");
         ProgressBar progress = new() { IsIndeterminate = true, Margin = new Thickness(0, 8, 0, 0), Visibility = Visibility.Collapsed };
         Button closeButton = ActionButton("✖", "Close");
         Border details = new() { Padding = new Thickness(18, 9, 12, 9), BorderThickness = new Thickness(0, 0, 0, 1), BorderBrush = (Brush)Application.Current.Resources["SurfaceStrokeBrush"], Child = new Grid { ColumnSpacing = 10, ColumnDefinitions = { new ColumnDefinition { Width = GridLength.Auto }, new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }, new ColumnDefinition { Width = GridLength.Auto }, new ColumnDefinition { Width = GridLength.Auto }, new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }, new ColumnDefinition { Width = GridLength.Auto } }, Children = { statusIcon, new StackPanel { Children = { title, status, progress } }, closeButton } } };
@@ -98,7 +98,7 @@ public sealed partial class MainWindow
         StackPanel exportPanel = new() { Visibility = Visibility.Collapsed, Children = { exportCsvButton } };
         Grid.SetColumn(exportPanel, 3);
         ((Grid)details.Child).Children.Add(exportPanel);
-        TextBlock CenterText(string text) => T(text, 13, FontWeights.SemiBold, HorizontalAlignment.Center);
+        TextBlock CenterText(string text) => CreateText(text, 13, FontWeights.SemiBold, HorizontalAlignment.Center);
         // Wraps a result cell in a link to the matching task, or returns the plain cell when no
         // task has that GUID.
         FrameworkElement ProfileTaskText(TextBlock cell, string sourceGuid)
